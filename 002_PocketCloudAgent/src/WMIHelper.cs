@@ -1,0 +1,204 @@
+using System;
+using System.Management;
+
+namespace PocketCloudAgent
+{
+    class WMIHelper
+    {
+        private const int WINDOWS_NT6_KERNEL = 6;
+        public static int GetWindowsNTKernel()
+        {
+            OperatingSystem osVersion = System.Environment.OSVersion;
+            PlatformID platform = osVersion.Platform;
+            if (platform == PlatformID.Win32NT)
+            {
+                return osVersion.Version.Major;
+            }
+            return -1;
+        }
+
+        public static ManagementObjectCollection GetWin32ManagementObjects(string classname)
+        {
+            try
+            {
+                ManagementPath mypath = new ManagementPath();
+                if (GetWindowsNTKernel() < WINDOWS_NT6_KERNEL)
+                {
+                    mypath.NamespacePath = @"\root\CIMV2";
+                }
+                else
+                {
+                    mypath.NamespacePath = @"\root\CIMV2\TerminalServices";
+                }
+                mypath.ClassName = classname;
+                ConnectionOptions options = new ConnectionOptions();
+                options.Authentication = AuthenticationLevel.PacketPrivacy;
+                ManagementScope scope = new ManagementScope(mypath, options);
+                ObjectGetOptions optionsObject = new ObjectGetOptions();
+                ManagementClass master = new ManagementClass(scope, mypath, optionsObject);
+                master.Get();
+                ManagementObjectCollection tscollection = master.GetInstances();
+                return tscollection;
+            }
+            catch (Exception ex)
+            {
+                Utility.LogMessage("ReadParamTSClientSettings: " + ex.Message);
+            }
+            return null;
+        }
+
+        public static ManagementObjectCollection GetTSManagementObjects(string classname)
+        {
+            try
+            {
+                ManagementPath mypath = new ManagementPath();
+                if (GetWindowsNTKernel() < WINDOWS_NT6_KERNEL)
+                {
+                    mypath.NamespacePath = @"\root\CIMV2";
+                }
+                else
+                {
+                    mypath.NamespacePath = @"\root\CIMV2\TerminalServices";
+                }
+                mypath.ClassName = classname;
+                ConnectionOptions options = new ConnectionOptions();
+                options.Authentication = AuthenticationLevel.PacketPrivacy;
+                ManagementScope scope = new ManagementScope(mypath, options);
+                ObjectGetOptions optionsObject = new ObjectGetOptions();
+                ManagementClass master = new ManagementClass(scope, mypath, optionsObject);
+                master.Get();
+                ManagementObjectCollection tscollection = master.GetInstances();
+                return tscollection;
+            }
+            catch (Exception ex)
+            {
+                Utility.LogMessage("ReadParamTSClientSettings: " + ex.Message);
+            }
+            return null;
+        }
+
+        public static int SetTSSettings(string methodname, object[] values)
+        {
+            try
+            {
+                ManagementObjectCollection tscollection = WMIHelper.GetTSManagementObjects(@"Win32_TerminalServiceSetting");
+                foreach (ManagementObject settings in tscollection)
+                {
+                    settings.InvokeMethod(methodname, values);
+                    return 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                Utility.LogMessage("ReadParamTSSettings: " + ex.Message);
+            }
+            return -1;
+        }
+
+        public static object ReadWMIValue(string classname,string paramname)
+        {
+            try
+            {
+                ManagementObjectCollection tscollection = WMIHelper.GetTSManagementObjects(classname);
+
+                foreach (ManagementObject settings in tscollection)
+                {
+                    PropertyDataCollection props = settings.Properties;
+
+                    foreach (PropertyData prop in props)
+                    {
+                        if (prop.Name.Equals(paramname))
+                        {
+                            return prop.Value;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Utility.LogMessage("ReadParamTSSettings: " + ex.Message);
+            }
+            return null;
+        }
+
+        public static uint ReadParamTSClientSettings(string paramname)
+        {
+            try
+            {
+                ManagementObjectCollection tscollection = WMIHelper.GetTSManagementObjects("Win32_TSClientSetting");
+
+                foreach (ManagementObject settings in tscollection)
+                {
+                    if (settings["TerminalName"].ToString().Contains("RDP-Tcp"))
+                    {
+                        return (uint)settings[paramname];
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Utility.LogMessage("ReadParamTSClientSettings(" + paramname + ") : " + ex.Message);
+            }
+            return 0x00;
+        }
+
+        public static bool IsUserHasRDPPrivlege(string username)
+        {
+            try
+            {
+                ManagementObjectCollection collection = WMIHelper.GetWin32ManagementObjects("Win32_GroupUser");
+                foreach (ManagementObject userAccount in collection)
+                {
+                    ManagementPath path = new ManagementPath(userAccount["PartComponent"].ToString());
+                    if (path.ClassName == "Win32_UserAccount")
+                    {
+                        //read the logged user name
+                        string[] sDomain = path.RelativePath.Split(",".ToCharArray());
+                        string sUser = sDomain[1].Substring(sDomain[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
+
+                        if (sUser.Contains(username))
+                        {
+                            ManagementPath gpath = new ManagementPath(userAccount["GroupComponent"].ToString());
+                            string[] idGroupname = gpath.RelativePath.Split(",".ToCharArray());
+                            string idstr = idGroupname[1].Substring(idGroupname[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
+                            if (idstr.Contains("Administrator") || idstr.Contains("Remote Desktop Users"))
+                            {
+                                return true;
+                            }
+                            else
+                            {
+                                return false;
+                            }
+                        }
+                    }
+
+                }
+            }
+            catch (Exception ex)
+            {
+                Utility.LogMessage("ReadParamTSClientSettings: " + ex.Message);
+            }
+            return true;
+        }
+
+        public static bool IsDriveMappingEnabled()
+        {
+            if (0 == ReadParamTSClientSettings("DriveMapping"))
+            {
+                return true;
+            }
+
+            return false;
+        }
+
+        public static bool IsPrinterRedirectionEnabled()
+        {
+            if (0 == ReadParamTSClientSettings("WindowsPrinterMapping"))
+            {
+                return true;
+            }
+
+            return false;
+        }
+    }
+}
