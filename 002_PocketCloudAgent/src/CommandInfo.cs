@@ -213,7 +213,8 @@ namespace PocketCloudAgent
             {
             APPTYPE_NONE = 0,
             APPTYPE_SERVICE = 1,
-            APPTYPE_APPLICATION = 2
+            APPTYPE_APPLICATION = 2,
+            APPTYPE_EXPLORER = 3
             };
             
         public struct HistoryReqT
@@ -520,7 +521,7 @@ namespace PocketCloudAgent
 
         public enum FileType
         {
-            MORE_DATA = 1,
+            MOREDATA = 1,
             RAWFILE = 2,
             FOLDER = 3,
             ALLFILES = 4,
@@ -528,6 +529,125 @@ namespace PocketCloudAgent
             VIDEOFILES = 6,
             IMAGEFILES = 7,
             HISTORY_URL = 9,
+        }
+
+        /// <summary>
+        /// Commands of the phone's file channel (WYSEB) by the names the handlers use. Each takes the
+        /// value of the CLIENT_/SERVER_ constant it stands for; the four that have none take free
+        /// numbers after CLIENT_STOP_DIRECTEDPRESENCE. This is the list a client follows.
+        /// </summary>
+        public enum CmdBase
+        {
+            SERVER_INIT_CLIENT = CommandInfo.SERVER_INIT_CLIENT,
+            CLIENT_DESTROY = SERVER_DESTROY_CLIENT,
+            SERVER_GETSERVERCAPABILITES = CLIENT_GETCAPABILITIES,
+            SERVER_LOGOFFSYSTEM = CLIENT_LOGOFF,
+            SERVER_SHUTDOWNSYSTEM = CLIENT_SHUTDOWN,
+            SERVER_RESTARTSYSTEM = CLIENT_RESTART,
+            SERVER_SHOWWINDOW = CommandInfo.CLIENT_SHOWWINDOW,
+            CLIENT_GETBASEFOLDERLIST = CLIENT_FILEEXPLORE,
+            CLIENT_GETICONDATA = CLIENT_GETICON,
+            CLIENT_SHOWACTIVEWINDOW = CLIENT_GETACTIVEWIN,
+            CLIENT_SHOWWINDOW = CommandInfo.CLIENT_SHOWWINDOW,
+            CLIENT_GETALLPROGRAMS = CLIENT_GETSTARTMENU,
+            CLIENT_LAUNCHAPP = CommandInfo.CLIENT_LAUNCHAPP,
+            CLIENT_SEARCHFILE = CommandInfo.CLIENT_SEARCHFILE,
+            CLIENT_STOPSEARCH = CLIENT_CANCELSEARCH,
+            CLIENT_GETMRUAPPLICATION = CLIENT_GETMRULIST,
+            CLIENT_GETRAWFILEINFO = CommandInfo.CLIENT_GETRAWFILEINFO,
+            CLIENT_STARTVIDEOBOOST = CommandInfo.CLIENT_STARTVIDEOBOOST,
+            CLIENT_STOPTVIDEOBOOST = CLIENT_STOPVIDEOBOOST,
+            CLIENT_VIDEOSEEK = CLIENT_SEEKVIDEOBOOST,
+            CLIENT_GETRAWFILEDATA = CommandInfo.CLIENT_GETRAWFILEDATA,
+            CLIENT_GETPRINTERS = CommandInfo.CLIENT_GETPRINTERS,
+            CLIENT_PRINTFILE = CommandInfo.CLIENT_PRINTFILE,
+            CLIENT_GETTSPOLICY = CommandInfo.CLIENT_GETTSPOLICY,
+            CLIENT_HTTPPOSTFILE = CommandInfo.CLIENT_HTTPPOSTFILE,
+            CLIENT_UPLOADINIT = CommandInfo.CLIENT_UPLOADINIT,
+            CLIENT_UPLOAD = CommandInfo.CLIENT_UPLOAD,
+            CLIENT_UPLOAD_COMPLETE = CLIENT_UPLOADFINISHED,
+            CLIENT_MOVEFILE = CommandInfo.CLIENT_MOVEFILE,
+            CLIENT_DELETEFILE = CommandInfo.CLIENT_DELETEFILE,
+            CLIENT_RENAMEFILE = CommandInfo.CLIENT_RENAMEFILE,
+            CLIENT_COPYFILE = CLIENT_COPYPASTE,
+            CLIENT_CREATEDIRECTORY = CLIENT_MKDIR,
+            CLIENT_HTTPGETFILE = CommandInfo.CLIENT_HTTPGETFILE,
+            CLIENT_GETFILEFOLDERLIST = CLIENT_ADV_FILEEXPLORE,
+            CLIENT_SEARCHFILE2 = CLIENT_ADV_SEARCHFILE,
+            CLIENT_GETFILEINFO = CommandInfo.CLIENT_GETFILEINFO,
+            CLIENT_GETADVICONDATA = CLIENT_ADV_GETICON,
+            CLIENT_CANCELDOWNLOAD = CLIENT_CANCEL_GETRAWFILEDATA,
+            CLIENT_ECHODATA = CLIENT_PING,
+            CLIENT_FILESHARE = CLIENT_SHAREFILE,
+            CLIENT_PROGRESS = 72,
+            CLIENT_PRINTSTATUS = 73,
+            CLIENT_VIDEOPAUSE = 74,
+            CLIENT_VIDEOPLAY = 75
+        }
+
+        /// <summary>
+        /// Commands of the control port (PocketCloudService.ProcessCommands), as ServiceAppComm numbers them.
+        /// </summary>
+        public enum COMMAND_ID
+        {
+            CMD_LOGIN = ServiceAppComm.CMD_LOGIN,
+            CMD_DESTROY = ServiceAppComm.CMD_DESTROY,
+            CMD_GETSERVICESTATUS = ServiceAppComm.CMD_GETSTATE,
+            CMD_VCCONNECT = ServiceAppComm.CMD_VIRTUALCHANNEL,
+            CMD_SETVNCPORT = ServiceAppComm.CMD_SETVNCPORT,
+            CMD_REGISTER_SERVICETYPE = ServiceAppComm.CMD_SAVESTARTUPSETTINGS,
+            CMD_SETNOTIFICATIONPORT = ServiceAppComm.CMD_SETNOTIFYPORT,
+            CMD_FS_SAVEFOLDERDETAILS = ServiceAppComm.CMD_SAVEFOLDERCONFIG,
+            CMD_SAVEFBENABLESETTINGS = ServiceAppComm.CMD_SAVEFBENABLESETTINGS,
+            CMD_SAVEDEBUGSETTINGS = ServiceAppComm.CMD_CHANGEDEBUGSETTINGS,
+            CMD_UPDATE_PRESENCE = ServiceAppComm.CMD_UPDATEPRESENCE
+        }
+
+        /// <summary>
+        /// StartupType of the configuration: sign in when the service starts.
+        /// </summary>
+        public enum PCCStartupSettings
+        {
+            LOGIN_ON_STARTUP = 1
+        }
+
+        /// <summary>
+        /// Result of VideoBoost.StartVideoStreaming; any other value is sent to the client as the error status.
+        /// </summary>
+        public enum VbstatusError
+        {
+            COMPLETED = 0
+        }
+
+        /// <summary>
+        /// Error codes that a search sends to the client.
+        /// </summary>
+        public enum Error
+        {
+            NO_ERROR = 0,
+            OPEN_DOCUMENT_FOLDER_NOT_FOUND = 1,
+            OPEN_DOCUMENT_NO_FRAGMENTS_FOUND = 2
+        }
+
+        public enum FileErrors
+        {
+            ERROR_SUCCESS = 0
+        }
+
+        /// <summary>
+        /// Where a channel command goes; passed as SendVirtualChannelCommand's timeout argument.
+        /// </summary>
+        public enum Target
+        {
+            TARGET_APPWINDOW = -1
+        }
+
+        /// <summary>
+        /// Search results go out under the search command's id.
+        /// </summary>
+        public enum COMMAND_TYPE
+        {
+            SEND_SEARCH_RESULT = CLIENT_SEARCHFILE
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Diagnostics;
 using System.IO;
-using Win32;
 namespace PocketCloudAgent
 {
     public class DebugLog

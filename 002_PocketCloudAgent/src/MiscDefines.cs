@@ -3,7 +3,7 @@ using System;
 namespace PocketCloudAgent
 {
     public delegate void ChangeCommandHandler();
-    public delegate void TalnerelVideoBoostSeekCallback(string uri);
+    public delegate int TalnerelVideoBoostSeekCallback(string uri);
     public delegate void TalnerelWebServerCallback(int mgevent, TalnerelWebServerConnection conn, TalnerelWebServerRequestInfo ri);
 
     /// <summary>
@@ -43,4 +43,76 @@ namespace PocketCloudAgent
         public IntPtr name;
         public IntPtr value;
     };
+
+    /// <summary>
+    /// What a Channel hands its incoming commands to (see Channel.ChangeMessageHandler).
+    /// </summary>
+    public class MessageHandler
+    {
+    }
+
+    /// <summary>
+    /// Sign-in results reported by the messaging library (LOGIN_STATUS) and shown by the wizard.
+    /// </summary>
+    public enum StatusCode
+    {
+        AGENT_URL_CONNECTION_FAILED_ERROR = 1,
+        AGENT_LOGIN_REJECTED_ERROR = 2,
+        AGENT_UNREGISTERED_USER_ERROR = 3,
+        AGENT_DEVICE_LIMIT_REACHED_ERROR = 4,
+        AGENT_USERNAME_UPDATE_EMAIL_REQUIRED_ERROR = 5
+    }
+
+    /// <summary>
+    /// Why a sign-in could not be made (PocketCloudService.GetNetworkStatus).
+    /// </summary>
+    public enum AetherLoginState
+    {
+        AETHER_LOGIN_NONETWORK = 6,
+        I_AETHER_LOGIN_RETRY = 7
+    }
+
+    /// <summary>
+    /// Event-log ids of the service.
+    /// </summary>
+    public enum TalnerelPocketCloudStatus
+    {
+        PocketCloudInitialization = 1
+    }
+
+    // Parameters handed to the threads of WysebCommandHandler.
+    public class WPCWebThreadParams
+    {
+        public int seqNo;
+        public string transId;
+        public int last_percent;
+    }
+
+    public class WPCUploadParams
+    {
+        public byte[] request;
+        public Channel wysebChannel;
+        public int seqNo;
+    }
+
+    public class WPCThreadPoolParams
+    {
+        public Channel wysebChannel;
+        public int seqNo;
+        public string jsonRequest;
+    }
+
+    public class PrintThreadParams
+    {
+        public int seqNo;
+        public string fileName;
+        public string printerName;
+        public Channel wysebChannel;
+    }
+
+    public class FolderActionParams
+    {
+        public CommandInfo.CommandT command;
+        public string json_data;
+    }
 }

@@ -123,6 +123,12 @@ namespace PocketCloudAgent
             InitializeComponent();
         }
 
+        // Start of PocketCloudService.exe: the service control manager (mono-service here) runs it.
+        static void Main()
+        {
+            ServiceBase.Run(new PocketCloudService());
+        }
+
         protected override void OnStart(string[] args)
         {
             ParameterizedThreadStart threadStart = new ParameterizedThreadStart(ServiceInitializationThread);

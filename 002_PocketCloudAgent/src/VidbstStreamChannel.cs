@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.IO;
-using Win32;
 
 namespace PocketCloudAgent
 {
@@ -68,6 +67,7 @@ namespace PocketCloudAgent
         {
             try
             {
+                if (data == null) data = new byte[0]; // an empty reply is a header alone
                 Object cmd = command;
                 byte[] cmdbytes = Utility.StructureToByteArray(ref cmd);
                 byte[] datatosend = new byte[cmdbytes.Length + data.Length];

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.IO;
-using Win32;
 
 namespace PocketCloudAgent
 {
@@ -53,6 +52,7 @@ namespace PocketCloudAgent
             {
                 try
                 {
+                    if (data == null) data = new byte[0]; // an empty reply is a header alone
                     Object cmd = command;
                     byte[] cmdbytes = Utility.StructureToByteArray(ref cmd);
                     int datasize = cmdbytes.Length + data.Length;

@@ -468,7 +468,7 @@ namespace PocketCloudAgent
                     }
                     else
                     {
-                        if (Utility.IsFolderAccessValid(folderpath) != CommandInfo.Error.NO_ERROR)
+                        if (Utility.IsFolderAccessValid(folderpath) != Utility.FolderAccessError.SUCCESS)
                         {
                             continue;
                         }

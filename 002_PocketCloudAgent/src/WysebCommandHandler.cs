@@ -1113,11 +1113,11 @@ namespace PocketCloudAgent
 				string actualpath = path;
 				
 				if(Utility.IsStringEmpty(actualpath)){
-					CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
-					commandt.nSeqNo = seqno;
-					commandt.nDataSize = (Int32)0;
-					commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETFILEINFO;
-					wysebChannel.SendVirtualChannelCommand (ref commandt, null, -1);
+					CommandInfo.CommandT emptycommandt = new CommandInfo.CommandT ();
+					emptycommandt.nSeqNo = seqno;
+					emptycommandt.nDataSize = (Int32)0;
+					emptycommandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETFILEINFO;
+					wysebChannel.SendVirtualChannelCommand (ref emptycommandt, null, -1);
 					return;
 				}
 				
@@ -3118,7 +3118,7 @@ namespace PocketCloudAgent
 								}
 							}
 							else{
-								if(Utility.IsFolderAccessValid(foldername) != CommandInfo.FileErrors.ERROR_SUCCESS){
+								if(Utility.IsFolderAccessValid(foldername) != Utility.FolderAccessError.SUCCESS){
 									continue;
 								}
 							}

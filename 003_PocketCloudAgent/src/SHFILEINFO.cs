@@ -3,19 +3,22 @@ using System.Runtime.InteropServices;
 
 namespace PocketCloudAgent
 {
-    public struct SHFILEINFO
+    public partial class ShellHelper
     {
-        public IntPtr hIcon;
-        public IntPtr iIcon;
-        public uint   dwAttributes;
+        public struct SHFILEINFO
+        {
+            public IntPtr hIcon;
+            public IntPtr iIcon;
+            public uint   dwAttributes;
     
-        /// <summary>
-        /// 260 characters matches the Windows MAX_PATH limit; the fixed size is needed for the
-        /// structure to marshal correctly.
-        /// </summary>
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst=260 )]
-        public string  szDisplayName;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst=80 )]
-        public string szTypeName;
-    }; 
+            /// <summary>
+            /// 260 characters matches the Windows MAX_PATH limit; the fixed size is needed for the
+            /// structure to marshal correctly.
+            /// </summary>
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst=260 )]
+            public string  szDisplayName;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst=80 )]
+            public string szTypeName;
+        }; 
+    }
 }
