@@ -612,11 +612,16 @@ namespace PocketCloudAgent
         }
 
         /// <summary>
-        /// Result of VideoBoost.StartVideoStreaming; any other value is sent to the client as the error status.
+        /// Result of VideoBoost.StartVideoStreaming and SeekVideoStream; any other value is sent to the
+        /// client as the error status.
         /// </summary>
         public enum VbstatusError
         {
-            COMPLETED = 0
+            COMPLETED = 0,
+            FILE_NOT_FOUND = 1,
+            NOT_A_VIDEO = 2,
+            TRANSCODER_FAILED = 3,
+            SEGMENT_FAILED = 4
         }
 
         /// <summary>
