@@ -42,7 +42,7 @@ case "${1:-}" in
         python3 stubs/Companion/companion.py 127.0.0.1 27990 &
         companion=$!
         trap 'kill $companion 2> /dev/null' EXIT
-        mono-service --no-daemon -l:bin/PocketCloudService.lock -d:bin bin/PocketCloudService.exe
+        mono-service --no-daemon -l:"$top/bin/PocketCloudService.lock" -d:"$top/bin" "$top/bin/PocketCloudService.exe"
         ;;
     wizard)
         setup

@@ -156,7 +156,8 @@ namespace PocketCloudAgent
 
         public void ServiceInitializationThread(object parameter)
         {
-            RequestAdditionalTime(20000);
+            try { RequestAdditionalTime(20000); }
+            catch (NotImplementedException) { } // mono-service has no start timeout to extend
 
             StartPocketCloudService();
 
