@@ -568,9 +568,9 @@ namespace PocketCloudAgent
                     {
                         if (vcInfo.wysebCommandHandler != null)
                         {
-                            wysebHandler = vcInfo.wysebCommandHandler as WysebCommandHandler;
-                            if (wysebHandler.streamId == streamId)
+                            if ((vcInfo.wysebCommandHandler as WysebCommandHandler).streamId == streamId)
                             {
+                                wysebHandler = vcInfo.wysebCommandHandler as WysebCommandHandler;
                                 break;
                             }
                         }
