@@ -923,6 +923,14 @@ namespace PocketCloudAgent
 					break;
 				}
 				
+				case (int)CommandInfo.CmdBase.CLIENT_FILESHARE: {
+					object obj = new CommandInfo.FileActionsReqT();
+					Utility.GetObjectFromJson(json_data, ref obj);
+					
+					HandleFileShare(command.nSeqNo, ((CommandInfo.FileActionsReqT)obj).fileName);
+					break;
+				}
+				
 				case (int)CommandInfo.CmdBase.CLIENT_GETADVICONDATA: {
 					object obj = new CommandInfo.GetAdvIconReqT();
 					Utility.GetObjectFromJson(json_data, ref obj);
@@ -2546,7 +2554,8 @@ namespace PocketCloudAgent
 		//---------------------------------------
 		public int LaunchApplication (string programname) {
 			
-			Process.Start (programname);
+			// Start a shortcut by its target: Mono's Process.Start cannot open a .lnk.
+			Process.Start (FileHelper.IsShortcutFile(programname) ? FileHelper.GetShortcutTarget(programname) : programname);
 			
 			IncrementMRUApplication(programname);
 			
@@ -2849,7 +2858,7 @@ namespace PocketCloudAgent
 				
 				CommandInfo.FileUploadRecordT uploadRecord = new CommandInfo.FileUploadRecordT (request);
 
-				if (fileInfoHashTable.ContainsKey(request.transId)) {
+				if (fileUploadHashTable.ContainsKey(request.transId)) {
 					fileUploadHashTable.Remove(request.transId);
 				}
 
