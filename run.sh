@@ -42,6 +42,7 @@ case "${1:-}" in
         python3 stubs/Companion/companion.py 127.0.0.1 27990 &
         companion=$!
         trap 'kill $companion 2> /dev/null' EXIT
+        rm -f "$top/bin/PocketCloudService.lock" # left by a service that did not stop
         mono-service --no-daemon -l:"$top/bin/PocketCloudService.lock" -d:"$top/bin" "$top/bin/PocketCloudService.exe"
         ;;
     wizard)
