@@ -153,7 +153,7 @@ namespace PocketCloud.Tests
         /// <summary>Makes these folders the ones the phone may use (FS_SAVEFOLDERDETAILS).</summary>
         public void ConfigureFolders(params string[] folders)
         {
-            string json = "[" + string.Join(",", folders.Select((f, i) => "{\"enable\":1,\"folderpath\":" + LitJson.JsonMapper.ToJson(f)
+            string json = "[" + string.Join(",", folders.Select((f, i) => "{\"enable\":1,\"folderpath\":\"" + f.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""
                 + ",\"id\":\"Normal\"}")) + "]";
             Assert.Equal(0, Result(Control(9, "folderconfig", json)));
         }
