@@ -25,11 +25,13 @@ namespace PocketCloudAgent
         private bool bStreamOpen = true;
         private System.Object streamLock = new System.Object();
         private XmlSerializer serializer = new XmlSerializer(typeof(AppServiceCommandFormat));
+        private XmlSerializerNamespaces noNamespaces = new XmlSerializerNamespaces();
 
         public ApplicationStreamHandler(NetworkStream stream, ChangeCommandHandler changehandler)
         {
             appStream = stream;
             changeHandler = changehandler;
+            noNamespaces.Add("", "");
 
             readThread = new Thread(this.ApplicationReceiveThread);
             readThread.IsBackground = true;
@@ -46,11 +48,12 @@ namespace PocketCloudAgent
             if (bStreamOpen == false)
             {
                 // The program left before the chat messages were switched to it: switch them back
-                Utility.LogMessage("ApplicationStreamHandler: application stream is closed, message to " + command.addr + " dropped");
+                Utility.LogMessage("ApplicationStreamHandler: application stream is closed");
                 changeHandler();
                 return -1;
             }
 
+            byte[] xml = null;
             try
             {
                 MemoryStream memoryStream = new MemoryStream();
@@ -58,11 +61,19 @@ namespace PocketCloudAgent
                 settings.Encoding = new UTF8Encoding(false);
                 using (XmlWriter writer = XmlWriter.Create(memoryStream, settings))
                 {
-                    serializer.Serialize(writer, command);
+                    serializer.Serialize(writer, command, noNamespaces);
                 }
-                byte[] xml = memoryStream.ToArray();
-                byte[] header = BitConverter.GetBytes(xml.Length);
+                xml = memoryStream.ToArray();
+            }
+            catch (Exception e)
+            {
+                Utility.LogMessage("ApplicationStreamHandler: message to " + command.addr + " cannot be written as XML; " + e.Message);
+                return -1;
+            }
 
+            try
+            {
+                byte[] header = BitConverter.GetBytes(xml.Length);
                 lock (streamLock)
                 {
                     appStream.Write(header, 0, header.Length);
@@ -199,7 +210,17 @@ namespace PocketCloudAgent
             AppServiceCommandFormat message = new AppServiceCommandFormat();
             message.addr = fromaddr;
             message.data = Encoding.UTF8.GetString(command, 0, length);
-            return appStreamHandler.WriteCommand(message);
+            int status = appStreamHandler.WriteCommand(message);
+            if (status != 0 && appStreamHandler.IsStreamOpen() == false)
+            {
+                // The program has left and the chat messages are the service's again: this one too
+                AetherInterface.XmppMessageHandler handler = AetherInterface.xmppHandler;
+                if (handler != null)
+                {
+                    handler(fromaddr, command, length);
+                }
+            }
+            return status;
         }
     }
 }

@@ -17,8 +17,8 @@ namespace PocketCloudAgent
     /// Runs the commands that come in chat messages. A message is a JSON CommandInfo.XmppCommandT;
     /// its cmdId and data (the JSON request) go to a WysebCommandHandler whose channel this is, and
     /// every reply of the handler goes back to the sender as an XmppCommandT with the request's
-    /// index. Replies that carry raw bytes (CommandInfo.IsResposeHasBinaryData) are stored as a
-    /// file under the web server root and sent by their address in url.
+    /// index and cmdId. Replies that carry raw bytes (CommandInfo.IsResposeHasBinaryData) are
+    /// stored as a file under the web server root and sent by their address in url.
     /// </summary>
     public class XmppHttpVirtualChannel : Channel
     {
@@ -113,8 +113,8 @@ namespace PocketCloudAgent
 
             try
             {
+                // The request's index, cmdId, token, jid and fromAddr go back with every reply
                 CommandInfo.XmppCommandT reply = info.request;
-                reply.cmdId = command.nCommandId;
                 reply.data = "";
                 reply.url = null;
 
