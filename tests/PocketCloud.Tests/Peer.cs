@@ -39,7 +39,7 @@ namespace PocketCloud.Tests
         readonly NetworkStream stream;
         readonly List<Frame> frames = new List<Frame>();
         readonly Dictionary<int, MemoryStream> channelBytes = new Dictionary<int, MemoryStream>();
-        int nextConn = 1;
+        int opened;
 
         volatile bool connected = true;
 
@@ -147,7 +147,13 @@ namespace PocketCloud.Tests
         /// <summary>Opens a virtual channel (WYSEB, VIDBST …), with the key JSON when a key is given.</summary>
         public Channel Open(string name, string key = null)
         {
-            int conn = Interlocked.Increment(ref nextConn);
+            // The service has 64 connection slots: ids 2 to 39 go round (40 up are for the tests' own use).
+            int conn = 2 + (Interlocked.Increment(ref opened) - 1) % 38;
+            lock (frames)
+            {
+                frames.RemoveAll(f => f.Conn == conn);
+                channelBytes.Remove(conn);
+            }
             if (key == null)
                 Send(OPEN, conn, Encoding.UTF8.GetBytes(name));
             else
