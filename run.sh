@@ -29,6 +29,7 @@ setup() {
     mono bin/RegistrySetup.exe "$top/stubs/Registry"
     [ -f bin/PocketCloudConfig.txt ] || cp stubs/PocketCloudConfig.txt bin/PocketCloudConfig.txt
     [ -f bin/AetherAccounts.txt ] || cp stubs/AetherCommLib/AetherAccounts.txt bin/AetherAccounts.txt
+    [ -f bin/Win32Windows.txt ] || cp stubs/Win32/Win32Windows.txt bin/Win32Windows.txt
 }
 
 case "${1:-}" in
