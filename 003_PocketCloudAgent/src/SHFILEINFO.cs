@@ -5,10 +5,11 @@ namespace PocketCloudAgent
 {
     public partial class ShellHelper
     {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         public struct SHFILEINFO
         {
             public IntPtr hIcon;
-            public IntPtr iIcon;
+            public int iIcon;
             public uint   dwAttributes;
     
             /// <summary>
