@@ -38,7 +38,8 @@ namespace PocketCloud.Tests
             foreach (string file in Directory.GetFiles(Path.Combine(Top, "bin")))
                 File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
             File.Copy(Path.Combine(Top, "stubs", "AetherCommLib", "AetherAccounts.txt"), Path.Combine(Dir, "AetherAccounts.txt"), true);
-            WriteConfig(Dir, FreePort());
+            ControlPort = FreePort();
+            WriteConfig(Dir, ControlPort);
             Run("mono", Quote(Path.Combine(Top, "bin", "RegistrySetup.exe")) + " " + Quote(Path.Combine(Top, "stubs", "Registry"))).WaitForExit();
             companion = Run("python3", Quote(Path.Combine(Top, "stubs", "Companion", "companion.py")) + " 127.0.0.1 " + CompanionPort);
             Start();
@@ -53,11 +54,23 @@ namespace PocketCloud.Tests
                 + ",\"TalnerelWebUrl\":\"http://127.0.0.1:" + CompanionPort + "/configuration\"}");
         }
 
+        /// <summary>A value of the service's PocketCloudConfig.txt (read again while the service is writing it).</summary>
         public string ConfigValue(string key)
         {
-            string text = File.ReadAllText(Path.Combine(Dir, "PocketCloudConfig.txt"));
-            var data = LitJson.JsonMapper.ToObject(text);
-            return data.Keys.Contains(key) && data[key] != null ? data[key].ToString() : null;
+            for (int attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    var data = LitJson.JsonMapper.ToObject(File.ReadAllText(Path.Combine(Dir, "PocketCloudConfig.txt")));
+                    return data.Keys.Contains(key) && data[key] != null ? data[key].ToString() : null;
+                }
+                catch (Exception)
+                {
+                    if (attempt == 20)
+                        throw;
+                    Thread.Sleep(50);
+                }
+            }
         }
 
         /// <summary>Starts the service and waits until its control port answers.</summary>
@@ -66,7 +79,6 @@ namespace PocketCloud.Tests
             File.Delete(Path.Combine(Dir, "service.lock"));
             service = Run("mono-service", Dir, "--no-daemon -l:" + Quote(Path.Combine(Dir, "service.lock")) + " -d:" + Quote(Dir) + " "
                 + Quote(Path.Combine(Dir, "PocketCloudService.exe")));
-            ControlPort = int.Parse(ConfigValue("ControlPort"));
             for (int i = 0; i < 200; i++)
             {
                 try
