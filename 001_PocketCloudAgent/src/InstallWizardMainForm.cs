@@ -40,21 +40,21 @@ namespace PocketCloudAgent
         }
 
         /// <summary>
-        /// Application.Run makes this window visible; the first page is shown in its place and
-        /// this window stays hidden.
+        /// Application.Run makes this window visible: it is hidden again at once, before it can
+        /// paint, and the first page is shown in its place.
         /// </summary>
         protected override void SetVisibleCore(bool value)
         {
+            base.SetVisibleCore(value);
             if (value && loginScreen == null)
             {
-                CreateHandle();
+                base.SetVisibleCore(false);
                 loginScreen = new GoogleLoginScreen();
                 loginScreen.StartPosition = StartPosition;
                 loginScreen.FormClosed += new FormClosedEventHandler(loginScreen_FormClosed);
                 Utility.LogMessage("InstallWizardMainForm: showing the sign-in page");
                 loginScreen.Show();
             }
-            base.SetVisibleCore(false);
         }
 
         private void loginScreen_FormClosed(object sender, FormClosedEventArgs e)
