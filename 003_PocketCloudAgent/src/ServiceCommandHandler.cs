@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
 using System.Text;
 using System.Xml;
 
@@ -67,53 +68,78 @@ namespace PocketCloudAgent
 
         /// <summary>
         /// Sends one command on the link (connecting first when there is none) and returns the
-        /// Result of the reply. A failed link is dropped, so the next command connects again.
+        /// Result of the reply. A failed link is dropped, so the next command connects again. A
+        /// kept link that the service has closed meanwhile (it was restarted) is opened again
+        /// and the command sent once more: the closed link cannot have carried it.
         /// </summary>
         private int SendCommand(int commandId, string username, string password)
         {
             lock (this)
             {
-                try
+                for (int attempt = 0; attempt < 2; attempt++)
                 {
-                    if (serviceComm == null)
+                    bool keptLink = (serviceComm != null);
+                    try
                     {
-                        int port = Utility.GetIntegerConfigValue("ControlPort", 27840);
-                        int timeout = Utility.GetIntegerConfigValue("LoginTimeout", DEFAULT_LOGIN_TIMEOUT) + REPLY_MARGIN;
-                        ServiceAppComm comm = new ServiceAppComm();
-                        if (comm.Connect(port, timeout) != 0)
+                        if (serviceComm == null)
                         {
-                            return (int)StatusCode.AGENT_URL_CONNECTION_FAILED_ERROR;
+                            int port = Utility.GetIntegerConfigValue("ControlPort", 27840);
+                            int timeout = Utility.GetIntegerConfigValue("LoginTimeout", DEFAULT_LOGIN_TIMEOUT) + REPLY_MARGIN;
+                            ServiceAppComm comm = new ServiceAppComm();
+                            if (comm.Connect(port, timeout) != 0)
+                            {
+                                return (int)StatusCode.AGENT_URL_CONNECTION_FAILED_ERROR;
+                            }
+                            serviceComm = comm;
                         }
-                        serviceComm = comm;
-                    }
 
-                    byte[] request = GetCommandXml(commandId, username, password);
-                    serviceComm.WriteData(request, request.Length);
+                        byte[] request = GetCommandXml(commandId, username, password);
+                        serviceComm.WriteData(request, request.Length);
 
-                    byte[] reply = new byte[PocketCloudService.DEF_CMD_SIZE];
-                    int received = 0;
-                    while (received < reply.Length)
-                    {
-                        int numBytes = serviceComm.ReadData(ref reply, received, reply.Length - received, 0);
-                        if (numBytes <= 0)
+                        byte[] reply = new byte[PocketCloudService.DEF_CMD_SIZE];
+                        int received = 0;
+                        while (received < reply.Length)
                         {
-                            throw new IOException("The service closed the link");
+                            int numBytes = serviceComm.ReadData(ref reply, received, reply.Length - received, 0);
+                            if (numBytes <= 0)
+                            {
+                                throw new EndOfStreamException("The service closed the link");
+                            }
+                            received += numBytes;
                         }
-                        received += numBytes;
+                        return GetResult(reply);
                     }
-                    return GetResult(reply);
-                }
-                catch (Exception exp)
-                {
-                    Utility.LogMessage("ServiceCommandHandler- SendCommand(" + commandId + "): " + exp.Message);
-                    if (serviceComm != null)
+                    catch (Exception exp)
                     {
-                        serviceComm.StopComm();
-                        serviceComm = null;
+                        Utility.LogMessage("ServiceCommandHandler- SendCommand(" + commandId + "): " + exp.Message);
+                        if (serviceComm != null)
+                        {
+                            serviceComm.StopComm();
+                            serviceComm = null;
+                        }
+                        if (!keptLink || !IsLinkClosed(exp))
+                        {
+                            break;
+                        }
                     }
                 }
             }
             return (int)StatusCode.AGENT_URL_CONNECTION_FAILED_ERROR;
+        }
+
+        /// <summary>
+        /// The service closed the link: the read ended, or the write or read was refused or reset.
+        /// Not a read that ran out of time (TimedOut; WouldBlock under Mono).
+        /// </summary>
+        private static bool IsLinkClosed(Exception exp)
+        {
+            if (exp is EndOfStreamException)
+            {
+                return true;
+            }
+            SocketException socketError = exp.InnerException as SocketException;
+            return exp is IOException && socketError != null && socketError.SocketErrorCode != SocketError.TimedOut
+                   && socketError.SocketErrorCode != SocketError.WouldBlock;
         }
 
         private static byte[] GetCommandXml(int commandId, string username, string password)
