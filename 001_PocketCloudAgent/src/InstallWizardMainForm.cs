@@ -6,9 +6,9 @@ using Microsoft.Win32;
 namespace PocketCloudAgent
 {
     /// <summary>
-    /// Main window of the setup wizard. It is never shown itself: where it would appear, the
-    /// first wizard page (GoogleLoginScreen) opens, and when that page closes (each page closes
-    /// the one before it), this window closes and the program ends.
+    /// Main window of the setup wizard. It is not seen itself: where it would appear, the first
+    /// wizard page (GoogleLoginScreen) opens, and when that page closes (each page closes the one
+    /// before it), this window closes and the program ends.
     /// </summary>
     public class InstallWizardMainForm : Form
     {
