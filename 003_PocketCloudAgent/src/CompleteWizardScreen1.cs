@@ -197,7 +197,7 @@ namespace PocketCloudAgent
         {
             // This page stays alive hidden until screen 2 closes.
             Hide();
-            CompleteWizardScreen2 wizardScreen2 = new CompleteWizardScreen2();
+            CompleteWizardScreen2 wizardScreen2 = new CompleteWizardScreen2(true);
             wizardScreen2.FormClosed += new FormClosedEventHandler(wizardScreen2_FormClosed);
             wizardScreen2.StartPosition = FormStartPosition.Manual;
             wizardScreen2.Location = this.Location;
