@@ -101,13 +101,20 @@ namespace PocketCloud.Tests
             return done == buffer.Length;
         }
 
-        public void Send(int type, int conn, byte[] payload)
+        /// <summary>Two int32 and the payload's length, then the payload: a peer frame and a CommandT alike.</summary>
+        internal static byte[] Framed(int first, int second, byte[] payload)
         {
             byte[] frame = new byte[12 + payload.Length];
-            BitConverter.GetBytes(type).CopyTo(frame, 0);
-            BitConverter.GetBytes(conn).CopyTo(frame, 4);
+            BitConverter.GetBytes(first).CopyTo(frame, 0);
+            BitConverter.GetBytes(second).CopyTo(frame, 4);
             BitConverter.GetBytes(payload.Length).CopyTo(frame, 8);
             payload.CopyTo(frame, 12);
+            return frame;
+        }
+
+        public void Send(int type, int conn, byte[] payload)
+        {
+            byte[] frame = Framed(type, conn, payload);
             lock (stream)
                 stream.Write(frame, 0, frame.Length);
         }
@@ -190,10 +197,8 @@ namespace PocketCloud.Tests
                             MemoryStream rest = new MemoryStream();
                             foreach (Reply r in replies)
                             {
-                                rest.Write(BitConverter.GetBytes(r.SeqNo), 0, 4);
-                                rest.Write(BitConverter.GetBytes(r.CommandId), 0, 4);
-                                rest.Write(BitConverter.GetBytes(r.Data.Length), 0, 4);
-                                rest.Write(r.Data, 0, r.Data.Length);
+                                byte[] framed = Framed(r.SeqNo, r.CommandId, r.Data);
+                                rest.Write(framed, 0, framed.Length);
                             }
                             rest.Write(all, offset, all.Length - offset);
                             channelBytes[conn] = rest;
@@ -228,12 +233,7 @@ namespace PocketCloud.Tests
         /// <summary>Sends a CommandT (seqNo, commandId, data) on this channel.</summary>
         public void Send(int commandId, int seqNo, byte[] data)
         {
-            byte[] command = new byte[12 + data.Length];
-            BitConverter.GetBytes(seqNo).CopyTo(command, 0);
-            BitConverter.GetBytes(commandId).CopyTo(command, 4);
-            BitConverter.GetBytes(data.Length).CopyTo(command, 8);
-            data.CopyTo(command, 12);
-            Peer.Send(Peer.DATA, Conn, command);
+            Peer.Send(Peer.DATA, Conn, Peer.Framed(seqNo, commandId, data));
         }
 
         public void Send(int commandId, int seqNo, string json)
