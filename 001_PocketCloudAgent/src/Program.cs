@@ -63,7 +63,7 @@ namespace PocketCloudAgent
                 return -1;
             }
 
-            return 0;
+            return ret;
         }
     }
 }

@@ -7,7 +7,8 @@ namespace PocketCloudAgent
     /// <summary>
     /// Fixed-capacity ring buffer stream between one writer and one reader. Read blocks until the
     /// full count is available, and Write blocks until there is room. When startOffset equals
-    /// endOffset the buffer is empty, so a write that fills it completely makes it look empty.
+    /// endOffset the buffer is empty, so the array has one byte more than the capacity and a
+    /// write never fills it completely.
     /// </summary>
     class CircularBufferStream : Stream
     {
@@ -65,8 +66,8 @@ namespace PocketCloudAgent
 
         public CircularBufferStream(int capacity)
         {
-            this.dataBufferLength = capacity;
-            this.dataBuffer = new byte[capacity];
+            this.dataBufferLength = capacity + 1;
+            this.dataBuffer = new byte[this.dataBufferLength];
             this.canRead = true;
             this.canWrite = true;
         }
@@ -76,12 +77,10 @@ namespace PocketCloudAgent
             throw new NotSupportedException();
         }
         /// <summary>
-        /// This discards unread data instead of flushing it to anywhere.
+        /// Nothing is held outside the ring: unread data stays for the reader.
         /// </summary>
         public override void Flush()
         {
-            this.startOffset = 0;
-            this.endOffset = 0;
         }
         public override long Seek(long offset, SeekOrigin origin)
         {
@@ -102,7 +101,6 @@ namespace PocketCloudAgent
                 // never be satisfied and blocks until the stream is disposed.
                 while (availableBytes < count)
                 {
-                    syncEvent.Reset();
                     syncEvent.WaitOne();
                     // Disposal sets syncEvent to wake a blocked reader, which then returns 0.
                     if (!this.canRead)              
@@ -163,8 +161,9 @@ namespace PocketCloudAgent
             }
 
             // Polls every 500 ms as well as on blockEvent, so the writer rechecks free space even
-            // if a wake-up signal is missed.
-            while (remainingSpace < count)
+            // if a wake-up signal is missed. A write that would leave no byte free waits, so that
+            // equal offsets always mean empty; disposal ends the wait.
+            while (remainingSpace <= count && this.canWrite)
             {
                 blockEvent.Reset();
                 blockEvent.WaitOne(500, false);

@@ -413,11 +413,7 @@ namespace PocketCloudAgent
             public String filename;
             public String destination;
             public Int32 transId;
-            /// <summary>
-            /// size is an int here but a long in FileUploadRecordT. An upload of 2 GB or more
-            /// overflows in the request before it ever reaches the record.
-            /// </summary>
-            public int size;
+            public long size;
             public Int32 chunks;
             public Int32 chunksize;
             public String md5Hash;

@@ -14,7 +14,7 @@ namespace PocketCloudAgent
         {
             try
             {
-                if (debugType == 0)//Do nothing
+                if (debugType != 1)//Do nothing
                     _wysedebugcallback = new TalnerelPrintDebug(TalnerelPrintNull);
                 if (debugType == 1)//write file
                 {
@@ -78,11 +78,11 @@ namespace PocketCloudAgent
                 {
                     DateTime timestamp = System.DateTime.Now;
                     String local_timestamp = timestamp.ToLocalTime().ToString();
-                    TextWriter tw = new StreamWriter(_debugFilePath, append);
-                    tw.WriteLine(local_timestamp + " : " + message);
-                    tw.Flush();
-                    tw.Close();
-                    tw = null;
+                    using (TextWriter tw = new StreamWriter(_debugFilePath, append))
+                    {
+                        tw.WriteLine(local_timestamp + " : " + message);
+                        tw.Flush();
+                    }
                 }
                 catch (Exception)
                 {

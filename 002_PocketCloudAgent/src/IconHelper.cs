@@ -270,8 +270,7 @@ namespace PocketCloudAgent
                     if (GetMessageIconCount() > 0) {
                         try {
                             IconMessageQueueData data = GetMessageDataFromQueue();
-                            // If storing fails, the item is not popped and is tried again on the
-                            // next pass.
+                            // StoreIconToQueue pops the item, whether it is stored or not.
                             StoreIconToQueue(data.iconindex, data.filepath);
                         } catch { }
                     }
@@ -301,6 +300,7 @@ namespace PocketCloudAgent
 
         protected virtual void Dispose(Boolean bDisposing) {
             try {
+                isIconHelperRunning = false;
                 // Zeroing the pointer keeps a second Dispose or the finalizer from destroying it
                 // twice.
                 if (nativeObject != IntPtr.Zero) {
@@ -360,6 +360,8 @@ namespace PocketCloudAgent
             Bitmap resultBitmap = new Bitmap(bmp.bmWidth, bmp.bmHeight, PixelFormat.Format32bppArgb);
             Graphics graphics = Graphics.FromImage(resultBitmap);
             graphics.DrawImage(sourceBitmap, 0, 0);
+            graphics.Dispose();
+            sourceBitmap.Dispose();
             BitmapIntf.DeleteObject(nativehbitmap);
             // Rotate180FlipX is the same as a vertical flip (RotateNoneFlipY).
             if(rotate) resultBitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
@@ -506,6 +508,8 @@ namespace PocketCloudAgent
             } catch (Exception e) {
                 Utility.LogMessage("GetFileIconIndexFromWin7 : " + e.Message);
             }
+            // Not stored: the item leaves the queue all the same, and its waiters take the default.
+            PopItemFromFront();
             return defaultIconIndex;
         }
 
@@ -559,8 +563,7 @@ namespace PocketCloudAgent
         }
 
         /// <summary>
-        /// ".icon" wins when both files exist. Image.FromFile keeps the file open while the bitmap
-        /// lives.
+        /// ".icon" wins when both files exist. The bitmap is a copy, so the file is closed again.
         /// </summary>
         private IconInformation GetIconDataFromFile(int index) {
             try {
@@ -573,10 +576,10 @@ namespace PocketCloudAgent
                 String iconfilename = Path.Combine(strPath, index.ToString() + ".icon");
                 String thumbfilename = Path.Combine(strPath, index.ToString() + ".thumb");
                 if ( File.Exists(iconfilename)) {
-                    iconinfo.bitmap = (Bitmap)Image.FromFile(iconfilename);
+                    using (Image image = Image.FromFile(iconfilename)) iconinfo.bitmap = new Bitmap(image);
                     iconinfo.isThumbNail = false;
                 } else if (File.Exists(thumbfilename)) {
-                    iconinfo.bitmap = (Bitmap)Image.FromFile(thumbfilename);
+                    using (Image image = Image.FromFile(thumbfilename)) iconinfo.bitmap = new Bitmap(image);
                     iconinfo.isThumbNail = true;
                 } else {
                     Utility.LogMessage("GetIconDataFromFile: cannot locate " + iconfilename);
@@ -648,6 +651,7 @@ namespace PocketCloudAgent
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;                    
                     g.DrawImage(tmpbitmap, 0, 0, width, height);
+                    g.Dispose();
                 } else {
                     bitmap = tmpbitmap;
                 }
@@ -661,7 +665,8 @@ namespace PocketCloudAgent
                 } else {
                     bitmap.Save(stream, ImageFormat.Png);
                 }
-                icon_buffer = stream.GetBuffer();
+                if (bitmap != tmpbitmap) bitmap.Dispose();
+                icon_buffer = stream.ToArray();
                 return index;
             } catch (Exception e) {
                 Utility.LogMessage("GetIconData : " + e.Source + " : " + e.Message);

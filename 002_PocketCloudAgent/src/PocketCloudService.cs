@@ -113,7 +113,9 @@ namespace PocketCloudAgent
 
         // Key string is different for each buddy/windows account
         // We key the hashmap entry with connect-id that is unique across login session and store the key along with it
-        public static Hashtable VirtualChannelTable = new Hashtable();
+        // Proxy, channel and web server threads add, remove and look up entries: the writers are
+        // synchronized, and an enumeration holds SyncRoot.
+        public static Hashtable VirtualChannelTable = Hashtable.Synchronized(new Hashtable());
 
         public static SessionInfo[] info = new SessionInfo[MAX_SESSIONS];
 
@@ -561,23 +563,26 @@ namespace PocketCloudAgent
                 // find the channel Object and call Seek
                 WysebCommandHandler wysebHandler = null;
                 
-                foreach (DictionaryEntry entry in PocketCloudService.VirtualChannelTable)
+                lock (PocketCloudService.VirtualChannelTable.SyncRoot)
                 {
-                    VirtualChannelInfo vcInfo = (VirtualChannelInfo)entry.Value;
-                    try
+                    foreach (DictionaryEntry entry in PocketCloudService.VirtualChannelTable)
                     {
-                        if (vcInfo.wysebCommandHandler != null)
+                        VirtualChannelInfo vcInfo = (VirtualChannelInfo)entry.Value;
+                        try
                         {
-                            if ((vcInfo.wysebCommandHandler as WysebCommandHandler).streamId == streamId)
+                            if (vcInfo.wysebCommandHandler != null)
                             {
-                                wysebHandler = vcInfo.wysebCommandHandler as WysebCommandHandler;
-                                break;
+                                if ((vcInfo.wysebCommandHandler as WysebCommandHandler).streamId == streamId)
+                                {
+                                    wysebHandler = vcInfo.wysebCommandHandler as WysebCommandHandler;
+                                    break;
+                                }
                             }
-                        }
 
+                        }
+                        catch
+                        { }
                     }
-                    catch
-                    { }
                 }
 
                 wysebHandler.SeekVideoStream(seekValue);
@@ -1152,10 +1157,11 @@ namespace PocketCloudAgent
 
                 if (Command_Id.Equals(((int)CommandInfo.COMMAND_ID.CMD_SAVEDEBUGSETTINGS).ToString()))
                 {
+                    retStatus = 0;
                     try
                     {
                         int debugStatusInt = (int)Int32.Parse(debugStatus);
-                        Utility.SetDWORDToRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugEnable", debugStatusInt);
+                        retStatus = Utility.SetDWORDToRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugEnable", debugStatusInt);
                         if (debugStatusInt > 0)
                         {
                             if (TalnerelDebug.InitDebug(CommandInfo.AppType.APPTYPE_SERVICE) > 0) 
@@ -1169,8 +1175,7 @@ namespace PocketCloudAgent
                             AetherInterface.aether_setdebugcallback(0, null);
                         }
                     }
-                    catch { }
-                    retStatus = 0;
+                    catch { retStatus = -1; }
                 }
 
                 // If Command Id is port request
@@ -1307,6 +1312,8 @@ namespace PocketCloudAgent
                 else
                 {
                     Utility.LogMessage("PeerThread: aether_connect() failed.");
+                    vncclient.Close();
+                    tcplistener.Stop();
                     return;
                 }
             }
@@ -1520,13 +1527,16 @@ namespace PocketCloudAgent
         public static void RemoveVirtualChannelEntry(int conn_id)
         {
             AetherInterface.LogMessage("RemoveVirtualChannelEntry Invoked; conn_id " + conn_id);
-            foreach (DictionaryEntry entry in VirtualChannelTable)
+            lock (VirtualChannelTable.SyncRoot)
             {
-                VirtualChannelInfo vcInfo = (VirtualChannelInfo) entry.Value;
-                if (vcInfo.connId == conn_id)
+                foreach (DictionaryEntry entry in VirtualChannelTable)
                 {
-                    VirtualChannelTable.Remove(entry.Key);
-                    break;
+                    VirtualChannelInfo vcInfo = (VirtualChannelInfo) entry.Value;
+                    if (vcInfo.connId == conn_id)
+                    {
+                        VirtualChannelTable.Remove(entry.Key);
+                        break;
+                    }
                 }
             }
 
@@ -1607,6 +1617,7 @@ namespace PocketCloudAgent
                 try
                 {
                     AetherInterface.LogMessage("ProxyListenThread: StartVirtualChannelConnection " + connid);
+                    CloseStream(connid); // the application's socket, before the channel gets a new stream
                     VirtualChannelInfo vinfo = (VirtualChannelInfo)VirtualChannelTable[connid];
                     StartVirtualChannelConnection(connid, vinfo.vcName, vinfo.key, true);
                 }

@@ -41,6 +41,7 @@ namespace PocketCloudAgent
         {
             connID = connid;
             vidbstStream = stream;
+            channelCloseNotification = callback;
             vcThread = new Thread(this.VirtualChannelReceiveThread);
             vcThread.IsBackground = true;
             vcThread.Start();
@@ -75,7 +76,10 @@ namespace PocketCloudAgent
                 System.Buffer.BlockCopy(data, 0, datatosend, cmdbytes.Length, data.Length);
 
                 TalnerelDebug.LogMessage("Sending command_id:" + command.nCommandId.ToString() + " with size=" + data.Length.ToString());
-                AetherInterface.aether_send(0, connID, datatosend, datatosend.Length);
+                lock (lockobject)
+                {
+                    AetherInterface.aether_send(0, connID, datatosend, datatosend.Length);
+                }
                 return 0;
             }
             catch (Exception e)
@@ -92,7 +96,17 @@ namespace PocketCloudAgent
 
         public void InitializeWebServerSocket(int socket_id)
         {
-            TcpClient webServerClient = new TcpClient("127.0.0.1", portNum);
+            TcpClient webServerClient;
+            try
+            {
+                webServerClient = new TcpClient("127.0.0.1", portNum);
+            }
+            catch (SocketException e)
+            {
+                // Only this socket fails; its data is read and dropped, the channel goes on.
+                TalnerelDebug.LogMessage("InitializeWebServerSocket(" + socket_id + "): " + e.Message);
+                return;
+            }
             socketMap[socket_id] = webServerClient;
             Thread clientThread = new Thread(this.WebServerReceiveThread);
             clientThread.IsBackground = true;
@@ -103,7 +117,11 @@ namespace PocketCloudAgent
         public void DestroyWebServerSocket(int socket_id)
         {
             TcpClient webServerClient = (TcpClient)socketMap[socket_id];
-            webServerClient.Close();
+            if (webServerClient != null)
+            {
+                webServerClient.Close();
+                socketMap.Remove(socket_id);
+            }
         }
 
         public void SendDataToWebServer(int socket_id, int data_length)
@@ -117,12 +135,13 @@ namespace PocketCloudAgent
                 numread = vidbstStream.Read(data, 0, Math.Min(data.Length, data_length - bytesread));
                 if (numread > 0)
                 {
-                    if (webServerStream == null)
+                    if (webServerStream == null && socketMap[socket_id] != null)
                     {
                         TcpClient webServerClient = (TcpClient)socketMap[socket_id];
                         webServerStream = webServerClient.GetStream();
                     }
-                    webServerStream.Write(data, 0, numread);
+                    if (webServerStream != null)
+                        webServerStream.Write(data, 0, numread);
                     bytesread += numread;
                 }
             }
@@ -161,6 +180,7 @@ namespace PocketCloudAgent
                     }
                 }
                 while (numread > 0);
+                webServerClient.Close();
             }
             catch (Exception e)
             {

@@ -63,8 +63,9 @@ namespace PocketCloudAgent
                     TalnerelDebug.LogMessage("Sending command_id:" + command.nCommandId.ToString() + " with size=" + data.Length.ToString());
                     return AetherInterface.aether_send(0, connID, datatosend, datatosend.Length);
                 }
-                catch (Exception )
+                catch (Exception e)
                 {
+                    TalnerelDebug.LogMessage("SendVirtualChannelCommand:" + e.Message);
                 }
             }
             return -1;
@@ -124,6 +125,8 @@ namespace PocketCloudAgent
                                 }
                             }
                         }
+                        if (cmd.nDataSize > 0 && totalBytesRead != cmd.nDataSize)
+                            break; // the stream ended inside the command's data
                         totalBytesRead = 0;
                         Utility.LogMessage(String.Format("[{0}] Received command id: {1}", connID, cmd.nCommandId));
                         wysebHandler.ProcessVirtualChannelCommands(true, cmd, dataptr);

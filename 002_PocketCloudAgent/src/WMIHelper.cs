@@ -22,14 +22,8 @@ namespace PocketCloudAgent
             try
             {
                 ManagementPath mypath = new ManagementPath();
-                if (GetWindowsNTKernel() < WINDOWS_NT6_KERNEL)
-                {
-                    mypath.NamespacePath = @"\root\CIMV2";
-                }
-                else
-                {
-                    mypath.NamespacePath = @"\root\CIMV2\TerminalServices";
-                }
+                // The Win32 classes (Win32_GroupUser ...) are in root\CIMV2 on every Windows.
+                mypath.NamespacePath = @"\root\CIMV2";
                 mypath.ClassName = classname;
                 ConnectionOptions options = new ConnectionOptions();
                 options.Authentication = AuthenticationLevel.PacketPrivacy;
@@ -156,7 +150,8 @@ namespace PocketCloudAgent
                         string[] sDomain = path.RelativePath.Split(",".ToCharArray());
                         string sUser = sDomain[1].Substring(sDomain[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
 
-                        if (sUser.Contains(username))
+                        // The whole account name, without the caller's DOMAIN\ part.
+                        if (sUser.Equals(username.Substring(username.LastIndexOf('\\') + 1), StringComparison.OrdinalIgnoreCase))
                         {
                             ManagementPath gpath = new ManagementPath(userAccount["GroupComponent"].ToString());
                             string[] idGroupname = gpath.RelativePath.Split(",".ToCharArray());
@@ -164,10 +159,6 @@ namespace PocketCloudAgent
                             if (idstr.Contains("Administrator") || idstr.Contains("Remote Desktop Users"))
                             {
                                 return true;
-                            }
-                            else
-                            {
-                                return false;
                             }
                         }
                     }
@@ -178,7 +169,7 @@ namespace PocketCloudAgent
             {
                 Utility.LogMessage("ReadParamTSClientSettings: " + ex.Message);
             }
-            return true;
+            return false;
         }
 
         public static bool IsDriveMappingEnabled()

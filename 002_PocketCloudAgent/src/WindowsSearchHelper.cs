@@ -109,7 +109,10 @@ namespace PocketCloudAgent
         public void CancelSearch()
         {
             searchIsCanceled = true;
-            searchResults.Clear();
+            lock (searchResults)
+            {
+                searchResults.Clear();
+            }
         }
 
 
@@ -122,6 +125,7 @@ namespace PocketCloudAgent
                 RegistryKey searchkey = rkey.OpenSubKey(windowsSearchRegistryPath);
                 if (searchkey != null)
                 {
+                    searchkey.Close();
                     return true;
                 }
             }
@@ -247,12 +251,18 @@ namespace PocketCloudAgent
 
         private void SendErrorToClient(int error)
         {
-            InitializeJson("", Environment.MachineName, "", 0, 0, 0, error);
-            FinalizeJson();
+            lock (searchResults)
+            {
+                InitializeJson("", Environment.MachineName, "", 0, 0, 0, error);
+                FinalizeJson();
+            }
         }
 
+        // The search thread adds to searchResults and the reply threads read it, under its lock;
+        // the lock also keeps one reply at a time on the shared JSON writer.
         private int SendChunksToClient(int startoffset, int entries)
         {
+            lock (searchResults)
             try
             {
                 int resultcount = searchResults.Count;
@@ -288,6 +298,7 @@ namespace PocketCloudAgent
             catch (Exception ex)
             {
                 Utility.LogMessage(ex.Message);
+                SendErrorToClient((int)CommandInfo.Error.OPEN_DOCUMENT_NO_FRAGMENTS_FOUND);
                 return -1;
             }
             return 0;
@@ -306,7 +317,10 @@ namespace PocketCloudAgent
                         SearchRecord record = new SearchRecord();
                         record.filePath = fileInfo.FullName;
                         record.fileType = "";
-                        searchResults.Add(record);
+                        lock (searchResults)
+                        {
+                            searchResults.Add(record);
+                        }
                     }
                 }
                 catch (Exception)
@@ -349,7 +363,10 @@ namespace PocketCloudAgent
                             SearchRecord record = new SearchRecord();
                             record.filePath = dirInfo.FullName;
                             record.fileType = "";
-                            searchResults.Add(record);
+                            lock (searchResults)
+                            {
+                                searchResults.Add(record);
+                            }
                         }
                     }
                 }
@@ -495,7 +512,10 @@ namespace PocketCloudAgent
 
         public int DoSearch()
         {
-            searchResults.Clear();
+            lock (searchResults)
+            {
+                searchResults.Clear();
+            }
             searchEvent.Reset();
             searchComplete = false;
             requestTime = DateTime.Now;
@@ -507,6 +527,13 @@ namespace PocketCloudAgent
                 {
                     searchFolder = FileHelper.GetShortcutTarget(searchFolder);
                     Utility.LogMessage("Shortcut resolved to : " + searchFolder);
+                }
+                // The service searches only the configured folders, as it lists only those.
+                if (applicationType == CommandInfo.AppType.APPTYPE_SERVICE && !WysebCommandHandler.IsFolderConfigured(Path.GetFullPath(searchFolder)))
+                {
+                    searchEvent.Set();
+                    searchComplete = true;
+                    return -1;
                 }
             }
 
@@ -672,7 +699,10 @@ namespace PocketCloudAgent
                                 record.filePath = filePath;
                                 record.fileType = fileType;
 
-                                searchResults.Add(record);
+                                lock (searchResults)
+                                {
+                                    searchResults.Add(record);
+                                }
                             }
                         }
                         count++;

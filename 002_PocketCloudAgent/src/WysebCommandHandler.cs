@@ -761,6 +761,11 @@ namespace PocketCloudAgent
 							localPath = FileHelper.GetShortcutTarget(localPath);
 						}
 						
+						if(!IsActionPathAllowed(localPath)){
+							SendPostStatus((int)FileExpErrors.ERR_ACCESS_DENIED, "Access Denied", httpPostRequest.transId, command.nSeqNo);
+							return;
+						}
+						
 						client.UploadFileAsync(new System.Uri(httpPostRequest.webLocation), "post", localPath, (object)thread_params);
 								
 					}
@@ -802,6 +807,10 @@ namespace PocketCloudAgent
 						client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(HttpGetFileCompleted);
 						
 						string localPath = getFileRequest.fileName;
+						if(!IsActionPathAllowed(localPath)){
+							SendHttpGetStatus((int)FileExpErrors.ERR_ACCESS_DENIED, getFileRequest.transId, command.nSeqNo);
+							return;
+						}
 						if(System.IO.File.Exists(localPath)){
 							localPath = Utility.GetDuplicateFilename(localPath);
 						}
@@ -1131,6 +1140,11 @@ namespace PocketCloudAgent
 				
 				if(FileHelper.IsShortcutFile(path)){
 					actualpath = FileHelper.GetShortcutTarget(path);
+				}
+				
+				// Outside the configured folders, or another file than a share key's: the empty reply of the catch
+				if(!IsActionPathAllowed(actualpath) || (!Utility.IsStringEmpty(accessKey) && !wysebAccessList.IsFileAccessAllowed(accessKey, actualpath))){
+					throw new UnauthorizedAccessException(actualpath);
 				}
 				
 				CommandInfo.GetFileInfoResT response = new CommandInfo.GetFileInfoResT();
@@ -1835,7 +1849,9 @@ namespace PocketCloudAgent
 					}
 					try{
 						if(GetFileData (param.wysebChannel, param.seqNo, param.jsonRequest) != 0){
-							fileDownloadRequest.Clear();
+							lock (filedownloadSyncObj){
+								fileDownloadRequest.Clear();
+							}
 						}
 					}
 					catch(NullReferenceException){
@@ -2737,9 +2753,9 @@ namespace PocketCloudAgent
 				CommandInfo.FileUploadRecordT uploadrecord = (CommandInfo.FileUploadRecordT)fileUploadHashTable [transid];
 
 				/*Need to append to temp file*/
-				FileStream fs = new FileStream (uploadrecord.filename_temp, FileMode.Append, FileAccess.Write);
-				fs.Write (data, offset, size);
-				fs.Close();
+				using (FileStream fs = new FileStream (uploadrecord.filename_temp, FileMode.Append, FileAccess.Write)){
+					fs.Write (data, offset, size);
+				}
 
 				SendClientUploadStatus (seqno, transid, chunkid, 0);
 				
@@ -2870,6 +2886,10 @@ namespace PocketCloudAgent
 				
 				if(!destinationpath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString ())){
 					destinationpath = destinationpath + System.IO.Path.DirectorySeparatorChar.ToString ();
+				}
+
+				if(!IsActionPathAllowed(System.IO.Path.Combine(destinationpath, request.filename))){
+					throw new UnauthorizedAccessException(request.filename);
 				}
 
 				String tempfilepath = System.IO.Path.GetTempFileName ();
@@ -3289,7 +3309,8 @@ namespace PocketCloudAgent
 					actualpath = FileHelper.GetShortcutTarget(request.fileName);
 				}
 				
-				if(!Utility.IsStringEmpty(dirname) && !IsFolderConfigured(actualpath) && applicationType == CommandInfo.AppType.APPTYPE_SERVICE){
+				// Only the next page of the configured folders (a bare "more" tag) has no folder; a drive root has none either
+				if((!Utility.IsStringEmpty(dirname) || request.fileType != (int)CommandInfo.FileType.MOREDATA) && !IsActionPathAllowed(actualpath)){
 					SendFileExplorerError (seqno, (int)FileExpErrors.ERR_ACCESS_DENIED);
 					return -1;
 				}

@@ -284,7 +284,14 @@ namespace PocketCloudAgent
 
         public void Login()
         {
-            Int32 login_status = serviceCommandHandler.Login(UserNameTextBox.Text, PasswordTextBox.Text);
+            // The worker reads the fields on the thread that created them.
+            string username = null, password = null;
+            this.Invoke((MethodInvoker)delegate
+            {
+                username = UserNameTextBox.Text;
+                password = PasswordTextBox.Text;
+            });
+            Int32 login_status = serviceCommandHandler.Login(username, password);
 
             // A status of 0 means success. Any other value is passed to OnLoginFailure as the
             // error code.
@@ -314,12 +321,25 @@ namespace PocketCloudAgent
 
         public static void LoginThread(object parameter)
         {
+            GoogleLoginScreen loginScreen = (GoogleLoginScreen)parameter;
             try
             {
-                GoogleLoginScreen loginScreen = (GoogleLoginScreen)parameter;
                 loginScreen.Login();
             }
-            catch { }
+            catch (Exception e)
+            {
+                // The spinner stops, Next works again and the generic login error is shown; a
+                // page that is gone has nothing left to show it on.
+                Utility.LogMessage("GoogleLoginScreen- LoginThread: " + e.Message);
+                try
+                {
+                    loginScreen.Invoke((MethodInvoker)delegate
+                    {
+                        loginScreen.OnLoginFailure(-1);
+                    });
+                }
+                catch { }
+            }
         }
 
         public void ShowErrorMessage(string message)

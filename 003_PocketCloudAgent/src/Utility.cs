@@ -136,9 +136,9 @@ namespace PocketCloudAgent
         {
             try
             {
-                RegistryKey subkey = Registry.LocalMachine.OpenSubKey
-                           ("SOFTWARE\\Talnerel\\PocketCloud Windows Companion\\RemoteAccess", false);
-                return (int)subkey.GetValue("RfbPort", 28790);
+                using (RegistryKey subkey = Registry.LocalMachine.OpenSubKey
+                           ("SOFTWARE\\Talnerel\\PocketCloud Windows Companion\\RemoteAccess", false))
+                    return (int)subkey.GetValue("RfbPort", 28790);
             }
             catch
             {
@@ -335,7 +335,7 @@ namespace PocketCloudAgent
             // allocate some unmanaged memory
             IntPtr AllocatedMemory = Marshal.AllocHGlobal(Size);
             // copy the contents of the structure to the memory
-            Marshal.StructureToPtr(Structure, AllocatedMemory, true);
+            Marshal.StructureToPtr(Structure, AllocatedMemory, false);
             // copy the contents of the memory to the array
             Marshal.Copy(AllocatedMemory, Byte, 0, Size);
             // free the allocated memeory
@@ -362,7 +362,7 @@ namespace PocketCloudAgent
             // allocate some unmanaged memory
             IntPtr AllocatedMemory = Marshal.AllocHGlobal(Size);
             // copy the contents of the structure to the memory
-            Marshal.StructureToPtr(Structure, AllocatedMemory, true);
+            Marshal.StructureToPtr(Structure, AllocatedMemory, false);
 
             return AllocatedMemory;
         }
@@ -389,6 +389,7 @@ namespace PocketCloudAgent
                 RegistryKey regkey = Registry.LocalMachine;
                 regkey = regkey.OpenSubKey(path_of_extension, false);
                 string content_type = (string)regkey.GetValue("Content Type", "");
+                regkey.Close();
 
                 if (content_type.StartsWith("video"))
                     return 1; // video content
@@ -439,6 +440,7 @@ namespace PocketCloudAgent
             catch (Exception exc)
             {
                 LogMessage(exc.Source + ";" + exc.Message);
+                throw; // SetValueToConfigurationFile reports the failure
             }
 
         }
@@ -650,7 +652,7 @@ namespace PocketCloudAgent
                 json_data = JsonMapper.ToJson(config);
                 WriteConfigFile(json_data);
             }
-            catch (Exception exc) { LogMessage(exc.Source + ";" + exc.Message); }
+            catch (Exception exc) { LogMessage(exc.Source + ";" + exc.Message); return -1; }
             return 0;
         }
 
@@ -767,6 +769,7 @@ namespace PocketCloudAgent
             {
                 regkey = regkey.OpenSubKey(keyname);
                 String value = (String)regkey.GetValue(name, def_value);
+                regkey.Close();
                 return value;
             }
             catch (Exception)
@@ -992,7 +995,7 @@ namespace PocketCloudAgent
             }
             catch (Exception)
             {
-
+                return -1;
             }
             return 0;
         }
@@ -1173,6 +1176,7 @@ namespace PocketCloudAgent
         {
             try
             {
+                filepath = RemoveFilenamePerfix(filepath);
                 if (IsFileOrDirectory(filepath) == CommandInfo.FileType.FOLDER)
                 {
                     DirectoryInfo fi = new DirectoryInfo(filepath);
@@ -1241,7 +1245,7 @@ namespace PocketCloudAgent
 
                 foreach (String item in extensions)
                 {
-                    if (ext.Equals(item))
+                    if (ext.Equals(item, StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
             }
@@ -1263,6 +1267,7 @@ namespace PocketCloudAgent
                 WebResponse response = request.GetResponse();
                 if (((HttpWebResponse)response).StatusCode != HttpStatusCode.OK)
                 {
+                    response.Close();
                     return -1;
                 }
                 Stream s = response.GetResponseStream();

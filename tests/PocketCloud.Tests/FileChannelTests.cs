@@ -17,7 +17,7 @@ namespace PocketCloud.Tests
     {
         const int INIT = 4096, CAPABILITIES = 33, BASELIST = 16, FILELIST = 57, SEARCH = 25, SEARCH2 = 60, FILEINFO = 62,
             RAWINFO = 39, RAWDATA = 43, CANCEL = 64, UPLOADINIT = 48, UPLOAD = 49, UPLOADDONE = 50, MOVE = 51, DELETE = 52,
-            RENAME = 53, COPY = 54, MKDIR = 55, HTTPGET = 56, PROGRESS = 72, SHARE = 69, PRINTERS = 44, TSPOLICY = 46,
+            RENAME = 53, COPY = 54, MKDIR = 55, HTTPGET = 56, HTTPPOST = 47, PROGRESS = 72, SHARE = 69, PRINTERS = 44, TSPOLICY = 46,
             ECHO = 65, ALLPROGRAMS = 23, LAUNCH = 24, MRU = 38, MOREDATA = 1, ACCESS_DENIED = -101;
         readonly ServiceFixture svc;
         readonly string one, two;
@@ -319,6 +319,19 @@ namespace PocketCloud.Tests
             Assert.Equal(ACCESS_DENIED, (int)Ask(channel, MOVE, 2, "{\"fileNames\":[" + Q(mine) + "],\"destFolder\":" + Q(outside) + "}")["status"]);
             Assert.Equal(ACCESS_DENIED, (int)Ask(channel, RENAME, 3, "{\"fileName\":" + Q(mine) + ",\"newFileName\":\"../../x.txt\"}")["status"]);
             Assert.Equal(ACCESS_DENIED, (int)Ask(channel, MKDIR, 4, "{\"directory\":" + Q(Path.Combine(outside, "new")) + "}")["status"]);
+
+            // Uploads, web transfers, file info and listings keep to the configured folders too.
+            channel.Send(UPLOADINIT, 5, "{\"filename\":\"up.txt\",\"destination\":" + Q(outside) + ",\"transId\":5,\"size\":1,\"chunks\":0,\"chunksize\":1000}");
+            Assert.Equal(ACCESS_DENIED, BitConverter.ToInt32(channel.Receive(UPLOADINIT, 5).Data, 4));
+            string web = ",\"webLocation\":\"http://127.0.0.1:" + ServiceFixture.FreePort() + "/x\"}";
+            Assert.Equal(ACCESS_DENIED, (int)Ask(channel, HTTPGET, 6, "{\"transId\":\"g\",\"fileName\":" + Q(Path.Combine(outside, "got.txt")) + web)["status"]);
+            Assert.Equal(ACCESS_DENIED, (int)Ask(channel, HTTPPOST, 7, "{\"transId\":\"p\",\"fileName\":" + Q(file) + web)["status"]);
+            channel.Send(FILEINFO, 8, "{\"fileName\":" + Q(file) + ",\"skipMD5\":0}");
+            Assert.Empty(channel.Receive(FILEINFO, 8).Data);
+            channel.Send(BASELIST, 9, PathRequest(4, Path.GetPathRoot(outside)));
+            Assert.Equal(ACCESS_DENIED, (int)JsonMapper.ToObject(channel.Receive(BASELIST, 9).Text)[0]["ST"]);
+            channel.Send(SEARCH2, 10, "{\"searchString\":\"keep\",\"folderName\":" + Q(outside) + ",\"fileType\":4,\"offset\":0,\"entries\":20}");
+            Assert.Equal(1, JsonMapper.ToObject(channel.Receive(SEARCH, 10, 30000).Text).Count); // the header alone
             Assert.True(File.Exists(file) && File.Exists(mine));
             Assert.Single(Directory.GetFileSystemEntries(outside));
         }
@@ -415,6 +428,11 @@ namespace PocketCloud.Tests
             Channel channel = Open();
             channel.Send(ECHO, 7, new byte[] { 1, 2, 3, 250 });
             Assert.Equal(new byte[] { 1, 2, 3, 250 }, channel.Receive(ECHO, 7).Data);
+
+            // A frame as large as the channel's 1 MB buffer, written after the small one was read.
+            byte[] large = Enumerable.Range(0, 1048576 - 12).Select(i => (byte)i).ToArray();
+            channel.Send(ECHO, 8, large);
+            Assert.Equal(large, channel.Receive(ECHO, 8, 30000).Data);
         }
     }
 }

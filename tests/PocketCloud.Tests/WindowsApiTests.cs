@@ -163,6 +163,7 @@ namespace PocketCloud.Tests
             Assert.Equal(folderIndex, helper.GetIconData(folderIndex, 32, 32, out data));
             using (Bitmap icon = Image(data))
                 Assert.Equal(new Size(32, 32), icon.Size);
+            Assert.Equal("IEND", Encoding.ASCII.GetString(data, data.Length - 8, 4)); // no bytes after the PNG's end
             helper.Dispose();
         }
     }

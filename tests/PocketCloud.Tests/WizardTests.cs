@@ -383,6 +383,9 @@ namespace PocketCloud.Tests
                 Assert.True(wizard.WaitForExit(30000));
                 Assert.Equal(0, wizard.ExitCode);
             }
+            // Without WMI no group is found, and that grants no Remote Desktop rights.
+            Assert.False((bool)typeof(GoogleLoginScreen).Assembly.GetType("PocketCloudAgent.WMIHelper")
+                .GetMethod("IsUserHasRDPPrivlege").Invoke(null, new object[] { Environment.UserName }));
         }
 
         [Fact]
