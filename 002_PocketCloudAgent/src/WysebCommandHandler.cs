@@ -1212,6 +1212,7 @@ namespace PocketCloudAgent
 		//---------------------------------------------
 		private void HttpGetFileCompleted (object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 		{
+			((WebClient)sender).Dispose(); // the transfer is over
 			try{
 				WPCWebThreadParams thread_params = (WPCWebThreadParams)e.UserState;
 				
@@ -1261,6 +1262,7 @@ namespace PocketCloudAgent
 		//---------------------------------------------
 		private void PostFileCompleted (object sender, UploadFileCompletedEventArgs e)
 		{
+			((WebClient)sender).Dispose(); // the transfer is over
 			WPCWebThreadParams thread_params = (WPCWebThreadParams) e.UserState;
 			
 			try{
