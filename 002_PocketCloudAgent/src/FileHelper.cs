@@ -94,8 +94,8 @@ namespace PocketCloudAgent
             return (int)Utility.IsFileOrDirectory(actualpath);
         }
 
-        // FOLDER, AUDIOFILES, VIDEOFILES, IMAGEFILES by the extension lists of
-        // Utility.GetFileTypeExtensionList (case as Windows: ignored), otherwise RAWFILE.
+        // FOLDER, AUDIOFILES, VIDEOFILES, IMAGEFILES by Utility.IsOfFileType (case as Windows:
+        // ignored), otherwise RAWFILE.
         public static CommandInfo.FileType GetExtendedFileType(string path)
         {
             if (Utility.IsFileOrDirectory(path) == CommandInfo.FileType.FOLDER)
@@ -103,24 +103,13 @@ namespace PocketCloudAgent
                 return CommandInfo.FileType.FOLDER;
             }
 
-            try
+            CommandInfo.FileType[] types = { CommandInfo.FileType.AUDIOFILES, CommandInfo.FileType.VIDEOFILES, CommandInfo.FileType.IMAGEFILES };
+            foreach (CommandInfo.FileType type in types)
             {
-                string extension = Path.GetExtension(path);
-                CommandInfo.FileType[] types = { CommandInfo.FileType.AUDIOFILES, CommandInfo.FileType.VIDEOFILES, CommandInfo.FileType.IMAGEFILES };
-
-                foreach (CommandInfo.FileType type in types)
+                if (Utility.IsOfFileType(path, type))
                 {
-                    foreach (string item in Utility.GetFileTypeExtensionList(type))
-                    {
-                        if (item.Equals(extension, StringComparison.OrdinalIgnoreCase))
-                        {
-                            return type;
-                        }
-                    }
+                    return type;
                 }
-            }
-            catch (Exception)
-            {
             }
             return CommandInfo.FileType.RAWFILE;
         }
