@@ -135,10 +135,11 @@ namespace PocketCloudAgent
                 numread = vidbstStream.Read(data, 0, Math.Min(data.Length, data_length - bytesread));
                 if (numread > 0)
                 {
-                    if (webServerStream == null && socketMap[socket_id] != null)
+                    if (webServerStream == null)
                     {
                         TcpClient webServerClient = (TcpClient)socketMap[socket_id];
-                        webServerStream = webServerClient.GetStream();
+                        if (webServerClient != null)
+                            webServerStream = webServerClient.GetStream();
                     }
                     if (webServerStream != null)
                         webServerStream.Write(data, 0, numread);
