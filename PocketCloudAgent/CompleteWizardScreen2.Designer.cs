@@ -78,7 +78,7 @@ namespace PocketCloudAgent
             this.label3.Cursor = System.Windows.Forms.Cursors.Hand;
             this.label3.ForeColor = System.Drawing.Color.White;
             this.label3.Name = "label3";
-            this.label3.Click += new System.EventHandler(this.label3_Click);
+            this.label3.Click += new System.EventHandler(this.WebPortal_Click);
             // 
             // LearnMore
             // 
@@ -107,7 +107,7 @@ namespace PocketCloudAgent
             this.PocketCloudBadgePictureBox.Cursor = System.Windows.Forms.Cursors.Hand;
             this.PocketCloudBadgePictureBox.Name = "PocketCloudBadgePictureBox";
             this.PocketCloudBadgePictureBox.TabStop = false;
-            this.PocketCloudBadgePictureBox.Click += new System.EventHandler(this.label3_Click);
+            this.PocketCloudBadgePictureBox.Click += new System.EventHandler(this.WebPortal_Click);
             // 
             // GooglePlayBadgePictureBox
             // 

@@ -98,7 +98,7 @@ namespace PocketCloudAgent
         /// <summary>
         /// The PocketCloud badge's Click is also wired here.
         /// </summary>
-        private void label3_Click(object sender, EventArgs e)
+        private void WebPortal_Click(object sender, EventArgs e)
         {
             // Clicking on the portal text opens the web portal.
             try

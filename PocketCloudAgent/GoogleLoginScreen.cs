@@ -299,7 +299,7 @@ namespace PocketCloudAgent
             {
                 // The handler is dropped only on success, so a failed attempt keeps it for a
                 // retry.
-                serviceCommandHandler.DestroyAetherConnection();
+                serviceCommandHandler.CloseServiceLink();
                 serviceCommandHandler = null;
 
                 // Controls may only be touched on the thread that created them. Invoke runs this
@@ -418,18 +418,18 @@ namespace PocketCloudAgent
         /// This is static, so every instance of the form shares it. It holds the text length seen
         /// on the previous change.
         /// </summary>
-        static int lastusername_index = -1;
+        static int lastUserNameLength = -1;
 
         private void UserNameTextBox_TextChanged(object sender, EventArgs e)
         {
             try
             {
-                if (lastusername_index > UserNameTextBox.Text.Length)
+                if (lastUserNameLength > UserNameTextBox.Text.Length)
                 {
-                    lastusername_index = UserNameTextBox.Text.Length;
+                    lastUserNameLength = UserNameTextBox.Text.Length;
                     return;
                 }
-                lastusername_index = UserNameTextBox.Text.Length;
+                lastUserNameLength = UserNameTextBox.Text.Length;
                 // Only a first "@" typed at the end adds the domain. Setting Text re-enters this
                 // handler, but the length grows from 4 to 13 and the text no longer ends with "@",
                 // so it stops there.

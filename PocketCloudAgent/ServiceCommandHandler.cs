@@ -43,7 +43,7 @@ namespace PocketCloudAgent
         /// <summary>
         /// Closes the link to the service. The service stays signed in.
         /// </summary>
-        public void DestroyAetherConnection()
+        public void CloseServiceLink()
         {
             Utility.LogMessage("ServiceCommandHandler: closing the link to the service");
             lock (this)
@@ -177,14 +177,14 @@ namespace PocketCloudAgent
         private static int GetResult(byte[] reply)
         {
             int length = Array.IndexOf(reply, (byte)0);
-            XmlTextReader ReadData = new XmlTextReader(new MemoryStream(reply, 0, (length < 0) ? reply.Length : length));
-            ReadData.XmlResolver = null;
-            while (ReadData.Read())
+            XmlTextReader reader = new XmlTextReader(new MemoryStream(reply, 0, (length < 0) ? reply.Length : length));
+            reader.XmlResolver = null;
+            while (reader.Read())
             {
-                if (ReadData.NodeType == XmlNodeType.Element && ReadData.Name.Equals("Result"))
+                if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals("Result"))
                 {
-                    ReadData.Read();
-                    return Int32.Parse(ReadData.Value);
+                    reader.Read();
+                    return Int32.Parse(reader.Value);
                 }
             }
             throw new InvalidDataException("The reply has no Result");

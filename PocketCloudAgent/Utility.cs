@@ -331,17 +331,17 @@ namespace PocketCloudAgent
             // Get the size of the structure
             int Size = Marshal.SizeOf(Structure);
             // Declare a destination array of the correct size
-            byte[] Byte = new byte[Size];
+            byte[] bytes = new byte[Size];
             // allocate some unmanaged memory
             IntPtr AllocatedMemory = Marshal.AllocHGlobal(Size);
             // copy the contents of the structure to the memory
             Marshal.StructureToPtr(Structure, AllocatedMemory, false);
             // copy the contents of the memory to the array
-            Marshal.Copy(AllocatedMemory, Byte, 0, Size);
+            Marshal.Copy(AllocatedMemory, bytes, 0, Size);
             // free the allocated memeory
             Marshal.FreeHGlobal(AllocatedMemory);
 
-            return Byte;
+            return bytes;
         }
 
         // convert a string to Intptr
@@ -372,9 +372,9 @@ namespace PocketCloudAgent
         public static object ByteArrayToStructure(ref byte[] buffer, Type type)
         {
             GCHandle Handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-            object test = Marshal.PtrToStructure(Handle.AddrOfPinnedObject(), type);
+            object structure = Marshal.PtrToStructure(Handle.AddrOfPinnedObject(), type);
             Handle.Free();
-            return test;
+            return structure;
         }
 
         //path is the full path where video or audio is played
@@ -1193,12 +1193,12 @@ namespace PocketCloudAgent
             }
             return DateTime.MinValue;
         }
-        public static String SecondsElapsed(DateTime curtime)
+        public static String SecondsElapsed(DateTime time)
         {
             try
             {
                 System.DateTime Dt1970 = new DateTime(1970, 1, 1);
-                TimeSpan ts = curtime - Dt1970;
+                TimeSpan ts = time - Dt1970;
                 return ((Int64)ts.TotalSeconds).ToString();
             }
             catch (Exception)
