@@ -287,14 +287,12 @@ namespace PocketCloudAgent
             for (port = start_port; port < 49152; port++)
             {
                 TcpListener my_listener;
-                int res_port = 0;
                 try
                 {
                     my_listener = new TcpListener(IPAddress.Parse("127.0.0.1"), port);
 
                     my_listener.Start();
                     my_listener.Stop();
-                    res_port = port;
 
                 }
                 catch (Exception exc)
@@ -303,7 +301,7 @@ namespace PocketCloudAgent
                     continue;
                 }
 
-                return res_port;
+                return port;
             }
             LogMessage("Failed to obtain a valid free port. See logs.");
             return -1;
@@ -603,7 +601,7 @@ namespace PocketCloudAgent
                 else
                 {
                     config = new ConfigClass();
-                    Object obj = (Object)config;
+                    Object obj = config;
                     GetObjectFromJson(json_data, ref obj);
                 }
                 switch (key)
@@ -829,8 +827,7 @@ namespace PocketCloudAgent
 
             char[] utf8Chars = new char[utf8.GetCharCount(utf8Bytes, 0, utf8Bytes.Length)];
             utf8.GetChars(utf8Bytes, 0, utf8Bytes.Length, utf8Chars, 0);
-            string msg = new String(utf8Chars);
-            return msg;
+            return new String(utf8Chars);
         }
 
         //------------- file manager related ----------------
