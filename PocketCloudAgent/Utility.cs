@@ -1050,15 +1050,15 @@ namespace PocketCloudAgent
         // given the string id get the appropriate path
         public static string GetUserSpecialFolderPath(string id)
         {
-            if (Utility.CompareString(id, "Desktop"))
+            if (Utility.CompareString(id, CommandInfo.DESKTOP_ID))
                 return Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            else if (Utility.CompareString(id, "MyDocuments"))
+            else if (Utility.CompareString(id, CommandInfo.MYDOCUMENT_ID))
                 return Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            else if (Utility.CompareString(id, "MyMusic"))
+            else if (Utility.CompareString(id, CommandInfo.MYMUSIC_ID))
                 return Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
-            else if (Utility.CompareString(id, "MyVideo"))
+            else if (Utility.CompareString(id, CommandInfo.MYVIDEO_ID))
                 return Utility.GetStringFromRegistry(Registry.CurrentUser, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders", "My Video", "");
-            else if (Utility.CompareString(id, "MyPicture"))
+            else if (Utility.CompareString(id, CommandInfo.MYPICTURE_ID))
                 return Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
             else
                 return "";
