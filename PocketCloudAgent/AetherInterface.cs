@@ -33,7 +33,7 @@ namespace PocketCloudAgent
         public const int DEFAULT_VC_PORT = 27839;
         public const int DEFAULT_DIST_SEARCH_PORT = 27842;
 
-        public static Int32 DEFAULT_PRESENCE_PORT = 27841;
+        public static Int32 DEFAULT_NOTIFY_PORT = 27841;
 
         #region AETHER_COMM_LAYER_INTERFACE_CONST
 
@@ -184,7 +184,7 @@ namespace PocketCloudAgent
         };
 
         //  state of the logged In user //
-        public static LoginStates g_bLoginState = LoginStates.AUTO_LOGOFF;
+        public static LoginStates g_LoginState = LoginStates.AUTO_LOGOFF;
 
         // This is the current login state.
         public static LoginStates currentLoginState = LoginStates.AUTO_LOGOFF;
@@ -478,7 +478,7 @@ namespace PocketCloudAgent
 
                         // start the login timer only if this is not a force close. //
 
-                        if (g_bLoginState != LoginStates.FORCE_LOGOFF && login_status != -2)
+                        if (g_LoginState != LoginStates.FORCE_LOGOFF && login_status != -2)
                         {
                             LogMessage("This is not a force close. Starting the timer");
 
@@ -682,10 +682,10 @@ namespace PocketCloudAgent
         {
             try
             {
-                Int32 presence_port =Utility.GetIntegerConfigValue("NotifyPort", DEFAULT_PRESENCE_PORT);
+                Int32 notifyPort =Utility.GetIntegerConfigValue("NotifyPort", DEFAULT_NOTIFY_PORT);
 
-                Utility.LogMessage("NotifyApplication: Trying to send notification to port - " + presence_port);
-                TcpClient client = new TcpClient("localhost", presence_port);
+                Utility.LogMessage("NotifyApplication: Trying to send notification to port - " + notifyPort);
+                TcpClient client = new TcpClient("localhost", notifyPort);
            
                 NetworkStream stream = client.GetStream();
 
@@ -987,17 +987,17 @@ namespace PocketCloudAgent
             {
 
 
-                string data4 = JsonMapper.ToJson(registerData);
+                string registerJson = JsonMapper.ToJson(registerData);
 
                 // 4105 is the unregister command and 4104 the register command. The unregister
                 // reuses the host name, id, OS and jid cached by the last register, so before any
                 // register it sends empty fields.
-                string registernewCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = 4105, jid = loginFullJid.ToString(), index = "0", data = data4 });
+                string unregisterCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = 4105, jid = loginFullJid.ToString(), index = "0", data = registerJson });
 
-                byte[] data1 = Encoding.UTF8.GetBytes(registernewCmd);
+                byte[] body = Encoding.UTF8.GetBytes(unregisterCmd);
 
                 WebClient webclient = new WebClient();
-                webclient.UploadData(new System.Uri(xactourl), "post", data1);
+                webclient.UploadData(new System.Uri(xactourl), "post", body);
 
                 Utility.LogMessage("SendUnRegisterToXacto: Sending unregister to xacto: Success");
           
@@ -1088,16 +1088,16 @@ namespace PocketCloudAgent
                 {
 
 
-                    string data4 = JsonMapper.ToJson(registerData);
+                    string registerJson = JsonMapper.ToJson(registerData);
 
-                    string registernewCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = 4104, jid = fullJidName.ToString(), index = "0", data = data4 });
+                    string registernewCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = 4104, jid = fullJidName.ToString(), index = "0", data = registerJson });
 
-                    byte[] data1 = Encoding.UTF8.GetBytes(registernewCmd);
+                    byte[] body = Encoding.UTF8.GetBytes(registernewCmd);
 
                     WebClient webclient = new WebClient();
                    
-                    byte[] response1 = webclient.UploadData(new System.Uri(xactourl), "post", data1);
-                    string xactoresponse = Encoding.UTF8.GetString(response1);
+                    byte[] responseBytes = webclient.UploadData(new System.Uri(xactourl), "post", body);
+                    string xactoresponse = Encoding.UTF8.GetString(responseBytes);
 
                     if (xactoresponse.Equals("OK", StringComparison.CurrentCultureIgnoreCase) == true || xactoresponse.Equals("OK\n", StringComparison.CurrentCultureIgnoreCase) == true)
                     {

@@ -280,7 +280,7 @@ namespace PocketCloudAgent
 
             try
             {
-                AetherInterface.g_bLoginState = AetherInterface.LoginStates.FORCE_LOGOFF;
+                AetherInterface.g_LoginState = AetherInterface.LoginStates.FORCE_LOGOFF;
                 AetherInterface.DisableXactoPresenceAndRegister(null);
 
                 AetherInterface.LogMessage("Invoking aether_destroy()");
@@ -373,7 +373,7 @@ namespace PocketCloudAgent
                     if (connectStatus == 0)
                     {
                         AetherInterface.LogMessage("NetworkChanged: No connectivity to google");
-                        if (AetherInterface.g_bLoginState != AetherInterface.LoginStates.FORCE_LOGOFF)
+                        if (AetherInterface.g_LoginState != AetherInterface.LoginStates.FORCE_LOGOFF)
                         {
                             AetherInterface.LogMessage("NetworkChanged: Stopping any preset Login timer");
                             AetherInterface.StopLoginTimer();
@@ -435,19 +435,19 @@ namespace PocketCloudAgent
             try
             {
                 // Get the port, start listening from there
-                int transPort = Utility.GetFreePortNumber(Utility.GetIntegerConfigValue("ControlPort", 27840));
+                int controlPort = Utility.GetFreePortNumber(Utility.GetIntegerConfigValue("ControlPort", 27840));
 
-                AetherInterface.LogMessage("Trying to listen on port " + transPort + " for commands from app");
+                AetherInterface.LogMessage("Trying to listen on port " + controlPort + " for commands from app");
 
                 serviceCommObj = new ServiceAppComm();
-                if (serviceCommObj.InitServAppCommStream(transPort) != 0)
+                if (serviceCommObj.InitServAppCommStream(controlPort) != 0)
                 {
                     AetherInterface.LogMessage("FAILED TO ESTABLISH A LISTENING PORT FOR APP COMMANDS. EXITING");
                     return;
                 }
 
                 // Store the port in configuration file
-                Utility.SetValueToConfigurationFile("ControlPort", transPort.ToString());
+                Utility.SetValueToConfigurationFile("ControlPort", controlPort.ToString());
 
                 
 // WebServer Invoked from ServiceThreadHandler
@@ -553,12 +553,12 @@ namespace PocketCloudAgent
             // Parse the uri to extract the amount of seek in %
             try
             {
-                string[] splitArsStr = uri.Split(new Char[] { '/' });
+                string[] uriParts = uri.Split(new Char[] { '/' });
 
-                string streamId = splitArsStr[1];
+                string streamId = uriParts[1];
 
-                string[] splitFileStr = splitArsStr[2].TrimStart("file".ToCharArray()).Split(new Char[] { '.' });
-                int seekValue = int.Parse(splitFileStr[0]);
+                string[] fileNameParts = uriParts[2].TrimStart("file".ToCharArray()).Split(new Char[] { '.' });
+                int seekValue = int.Parse(fileNameParts[0]);
 
                 // find the channel Object and call Seek
                 WysebCommandHandler wysebHandler = null;
@@ -606,7 +606,7 @@ namespace PocketCloudAgent
             return -1;
         }
 
-        public static void SetServiceHandler(string jid, byte[] data, int datalength)
+        public static void ServiceXmppHandler(string jid, byte[] data, int datalength)
         {
             xmppChannel.CommandHandler(jid, data, datalength);
         }
@@ -622,7 +622,7 @@ namespace PocketCloudAgent
                                                          webServerPort);
 
                 Utility.LogMessage("CreateXmppVirtualChannel: Setting Service XMPP Handler");
-                AetherInterface.SetVirtualChannelHandler(SetServiceHandler);
+                AetherInterface.SetVirtualChannelHandler(ServiceXmppHandler);
             }
             catch (Exception e)
             {
@@ -630,7 +630,7 @@ namespace PocketCloudAgent
             }
         }
 
-        public static void SetAppHandler(string jid, byte[] data, int datalength)
+        public static void AppXmppHandler(string jid, byte[] data, int datalength)
         {
             ((Channel)appVirtualChannel).CommandHandler(jid, data, datalength);
         }
@@ -649,7 +649,7 @@ namespace PocketCloudAgent
                 appVirtualChannel = new ApplicationVirtualChannel(appStreamObj);
 
                 Utility.LogMessage("CreateXmppVirtualChannel: Setting Application XMPP Handler");
-                AetherInterface.SetVirtualChannelHandler(SetAppHandler);
+                AetherInterface.SetVirtualChannelHandler(AppXmppHandler);
                 ReconnectExistingVirtualChannels();
             }
             catch (Exception e)
@@ -685,7 +685,7 @@ namespace PocketCloudAgent
         public static void SwitchServiceCommandHandler()
         {
             Utility.LogMessage("SwitchServiceCommandHandler: Setting Service XMPP Handler");
-            AetherInterface.SetVirtualChannelHandler(SetServiceHandler);
+            AetherInterface.SetVirtualChannelHandler(ServiceXmppHandler);
         }
 
         public int StartVCListenFromApplication(out int portnumber)
@@ -907,15 +907,15 @@ namespace PocketCloudAgent
 
         public static int LoginAccount(string username, string password)
         {
-            int connId = 0;
+            int sessionId = 0;
 
             try
             {
                 lock (g_LoginCritSecion)
                 {
                     g_LoginEvent.Reset();
-                    AetherInterface.g_bLoginState = AetherInterface.LoginStates.LOGGINGIN;
-                    int status = AetherInterface.aether_initialize(username, password, null, AetherInterface._connproc, AetherInterface._presenceproc, AetherInterface._messageproc, AetherInterface._verifyaccess, out connId);
+                    AetherInterface.g_LoginState = AetherInterface.LoginStates.LOGGINGIN;
+                    int status = AetherInterface.aether_initialize(username, password, null, AetherInterface._connproc, AetherInterface._presenceproc, AetherInterface._messageproc, AetherInterface._verifyaccess, out sessionId);
                     if (status != 0)
                     {
                         if (status == -1)
@@ -924,14 +924,14 @@ namespace PocketCloudAgent
                         }
                         g_LoginStatus = status;
                         AetherInterface.LogMessage("Login failed;error=" + status);
-                        AetherInterface.g_bLoginState = AetherInterface.LoginStates.AUTO_LOGOFF;
+                        AetherInterface.g_LoginState = AetherInterface.LoginStates.AUTO_LOGOFF;
                         return -2;
                     }
 
                     if (g_LoginEvent.WaitOne(g_LoginTimeout, false) == false)
                     {
                         AetherInterface.LogMessage("Login failed;Wait timeout=" + g_LoginTimeout);
-                        AetherInterface.g_bLoginState = AetherInterface.LoginStates.AUTO_LOGOFF;
+                        AetherInterface.g_LoginState = AetherInterface.LoginStates.AUTO_LOGOFF;
                         g_LoginStatus = GetNetworkStatus();
                         return -2;
                     }
@@ -943,7 +943,7 @@ namespace PocketCloudAgent
                         g_bUserLoggedIn = 1;
 
                         AetherInterface.aether_registerrecvdata(0, 0, AetherInterface._recvproc);
-                        AetherInterface.g_bLoginState = AetherInterface.LoginStates.LOGEDIN;
+                        AetherInterface.g_LoginState = AetherInterface.LoginStates.LOGEDIN;
                     }
                 }
                 return g_LoginStatus;
@@ -993,7 +993,7 @@ namespace PocketCloudAgent
                 string vcname = "";
                 string startupType = "";
                 string fileBrowserEnable = "";
-                string message = "";
+                string folderConfig = "";
                 string debugStatus = "";              
 
                 while (ReadData.Read())
@@ -1049,7 +1049,7 @@ namespace PocketCloudAgent
                         if (ReadData.Name.ToString().Equals("folderconfig"))
                         {
                             ReadData.Read();
-                            message = ReadData.Value;
+                            folderConfig = ReadData.Value;
                         }
                         if (ReadData.Name.ToString().Equals("DebugEnable"))
                         {
@@ -1187,8 +1187,8 @@ namespace PocketCloudAgent
                     Utility.SetValueToConfigurationFile("VncChoice", VNCChoice);
                     if (VNCChoice == "0")
                     {
-                        int status = Utility.GetwyseRfbPortFromRegistry();
-                        AetherInterface.aether_setvncportEx(status, (int)Int32.Parse(VNCChoice));
+                        int rfbPort = Utility.GetwyseRfbPortFromRegistry();
+                        AetherInterface.aether_setvncportEx(rfbPort, (int)Int32.Parse(VNCChoice));
                         AetherInterface.aether_updatepresence(0, "online,");
                         retStatus = 0;
                     }
@@ -1214,7 +1214,7 @@ namespace PocketCloudAgent
                     // Inform our buddies that we are going off
                     AetherInterface.SendDirectedOffline(null);
 
-                    AetherInterface.g_bLoginState = AetherInterface.LoginStates.FORCE_LOGOFF;
+                    AetherInterface.g_LoginState = AetherInterface.LoginStates.FORCE_LOGOFF;
                     AetherInterface.aether_destroy(0, 30000);
 
                     Utility.LogMessage("Command[Destroy] Exit");
@@ -1232,7 +1232,7 @@ namespace PocketCloudAgent
                 if (Command_Id.Equals(((int)CommandInfo.COMMAND_ID.CMD_FS_SAVEFOLDERDETAILS).ToString()))
                 {
                     AetherInterface.LogMessage("Saving folder details to config file");
-                    retStatus = Utility.WriteFolderConfigFile(message);
+                    retStatus = Utility.WriteFolderConfigFile(folderConfig);
                 }
                 return SendResponse(stream, Command_Id, retStatus, data);
             }
