@@ -290,12 +290,12 @@ namespace PocketCloudAgent
 
 
         /// <summary>
-        /// Command ids 70 and 71 are treated as handled by the service itself, so they are not
-        /// passed to the channel handler.
+        /// The directed-presence commands are treated as handled by the service itself, so they
+        /// are not passed to the channel handler.
         /// </summary>
         private static bool IsServiceProcessedCommands(int commandid)
         {
-            if (commandid == 70 || commandid == 71)
+            if (commandid == CommandInfo.CLIENT_START_DIRECTEDPRESENCE || commandid == CommandInfo.CLIENT_STOP_DIRECTEDPRESENCE)
                 return true;
 
             return false;
@@ -660,15 +660,15 @@ namespace PocketCloudAgent
         public static void NotifyLoginState(LoginStates state)
         {
 
-            // 4098 tells the local app the computer is signed in. Every other state, including
-            // LOGGINGIN, is sent as 4099.
+            // NOTIFY_LOGIN tells the local app the computer is signed in. Every other state,
+            // including LOGGINGIN, is sent as NOTIFY_LOGOUT.
             if (state == LoginStates.LOGEDIN)
             {
-                NotifyApplication(4098, "");
+                NotifyApplication(ServiceAppComm.NOTIFY_LOGIN, "");
             }
             else
             {
-                NotifyApplication(4099, "");
+                NotifyApplication(ServiceAppComm.NOTIFY_LOGOUT, "");
             }
 
             return;
@@ -989,10 +989,9 @@ namespace PocketCloudAgent
 
                 string registerJson = JsonMapper.ToJson(registerData);
 
-                // 4105 is the unregister command and 4104 the register command. The unregister
-                // reuses the host name, id, OS and jid cached by the last register, so before any
-                // register it sends empty fields.
-                string unregisterCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = 4105, jid = loginFullJid.ToString(), index = "0", data = registerJson });
+                // The unregister reuses the host name, id, OS and jid cached by the last register,
+                // so before any register it sends empty fields.
+                string unregisterCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = CommandInfo.SERVER_UNREGISTER, jid = loginFullJid.ToString(), index = "0", data = registerJson });
 
                 byte[] body = Encoding.UTF8.GetBytes(unregisterCmd);
 
@@ -1090,7 +1089,7 @@ namespace PocketCloudAgent
 
                     string registerJson = JsonMapper.ToJson(registerData);
 
-                    string registernewCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = 4104, jid = fullJidName.ToString(), index = "0", data = registerJson });
+                    string registernewCmd = JsonMapper.ToJson(new CommandInfo.XmppCommandT() { cmdId = CommandInfo.SERVER_REGISTER, jid = fullJidName.ToString(), index = "0", data = registerJson });
 
                     byte[] body = Encoding.UTF8.GetBytes(registernewCmd);
 

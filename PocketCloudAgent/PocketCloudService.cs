@@ -292,7 +292,7 @@ namespace PocketCloudAgent
 
                 AetherInterface.LogMessage("Sending Service Stop notification");
 
-                AetherInterface.NotifyApplication(4101, "");
+                AetherInterface.NotifyApplication(ServiceAppComm.NOTIFY_SERVICESTOP, "");
                 serviceCommObj.StopComm();  // This will make AcceptConnection to fall of
             }
             catch (Exception)
@@ -1430,7 +1430,7 @@ namespace PocketCloudAgent
                 if (forceservice == false)
                 {
                     // Try to notify application if its running right now
-                    NetworkStream appstream = AetherInterface.NotifyApplication(4097, vc_name);
+                    NetworkStream appstream = AetherInterface.NotifyApplication(ServiceAppComm.NOTIFY_VIRTUAL_CHANNEL, vc_name);
                     if (appstream != null)
                     {
                         // Start PocketCloudService virtual channel
@@ -1461,7 +1461,7 @@ namespace PocketCloudAgent
                 if (forceservice == false)
                 {
                     // Try to notify application if its running right now
-                    NetworkStream appstream = AetherInterface.NotifyApplication(4097, vc_name);
+                    NetworkStream appstream = AetherInterface.NotifyApplication(ServiceAppComm.NOTIFY_VIRTUAL_CHANNEL, vc_name);
                     if (appstream != null)
                     {
                         // Start PocketCloudService virtual channel
