@@ -467,7 +467,7 @@ namespace PocketCloudAgent
                         ParameterizedThreadStart threadStart = new ParameterizedThreadStart(CommandHandlerThread);
                         Thread newthread = new Thread(threadStart);
                         newthread.IsBackground = true;
-                        newthread.Start((object)stream);
+                        newthread.Start(stream);
                     }
                 }
             }
@@ -707,7 +707,7 @@ namespace PocketCloudAgent
 
                 Thread newthread = new Thread(threadStart);
                 newthread.IsBackground = true;
-                newthread.Start((object)servAppObj);
+                newthread.Start(servAppObj);
 
                 return 0;
             }
@@ -1116,7 +1116,7 @@ namespace PocketCloudAgent
                 {
                     retStatus = 0;
                     Utility.SetValueToConfigurationFile("StartupType", startupType);
-                    int iservicestart = (int)Int32.Parse(startupType);  // Set/Modify registry entry
+                    int iservicestart = Int32.Parse(startupType);  // Set/Modify registry entry
                     RemoveApplicationFromStartup();
                     if (iservicestart == (int)CommandInfo.PCCStartupSettings.LOGIN_ON_STARTUP)
                     {
@@ -1135,7 +1135,7 @@ namespace PocketCloudAgent
                     Utility.SetValueToConfigurationFile("EnableFileBrowser", fileBrowserEnable);
                     try
                     {
-                        int filebrowserenable = (int)Int32.Parse(fileBrowserEnable);
+                        int filebrowserenable = Int32.Parse(fileBrowserEnable);
                         if (filebrowserenable > 0)
                         {
                             // Enable the xacto user presence registration 
@@ -1160,7 +1160,7 @@ namespace PocketCloudAgent
                     retStatus = 0;
                     try
                     {
-                        int debugStatusInt = (int)Int32.Parse(debugStatus);
+                        int debugStatusInt = Int32.Parse(debugStatus);
                         retStatus = Utility.SetDWORDToRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugEnable", debugStatusInt);
                         if (debugStatusInt > 0)
                         {
@@ -1188,14 +1188,14 @@ namespace PocketCloudAgent
                     if (VNCChoice == "0")
                     {
                         int rfbPort = Utility.GetwyseRfbPortFromRegistry();
-                        AetherInterface.aether_setvncportEx(rfbPort, (int)Int32.Parse(VNCChoice));
+                        AetherInterface.aether_setvncportEx(rfbPort, Int32.Parse(VNCChoice));
                         AetherInterface.aether_updatepresence(0, "online,");
                         retStatus = 0;
                     }
                     else
                     {
                         Utility.SetValueToConfigurationFile("VncPort", portnumber.ToString());
-                        AetherInterface.aether_setvncportEx((int)Int32.Parse(portnumber), (int)Int32.Parse(VNCChoice));
+                        AetherInterface.aether_setvncportEx(Int32.Parse(portnumber), Int32.Parse(VNCChoice));
                         AetherInterface.aether_updatepresence(0, "online,");
                         retStatus = 0;
                     }
@@ -1307,7 +1307,7 @@ namespace PocketCloudAgent
                     Thread newthread = new Thread(ProxyListenThread);
                     newthread.IsBackground = true;
                     ProxyListenThreadParamT param = new ProxyListenThreadParamT() { connId = connid, bDisconnectAetherChannel = true };
-                    newthread.Start((object)param);
+                    newthread.Start(param);
                 }
                 else
                 {
@@ -1383,7 +1383,7 @@ namespace PocketCloudAgent
 
                 ProxyListenThreadParamT param = new ProxyListenThreadParamT() { connId = conn_id, bDisconnectAetherChannel = disconnect };
 
-                newthread.Start((object)param);
+                newthread.Start(param);
                 return 0;
             }
             catch (Exception e)
