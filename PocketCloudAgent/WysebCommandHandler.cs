@@ -486,18 +486,18 @@ namespace PocketCloudAgent
 		}
 		//-----------------------------------------
 		public int SendServerCapabilites (int seqno) {
-			CommandInfo.CapabilitiesT cpblts = new CommandInfo.CapabilitiesT ();
+			CommandInfo.CapabilitiesT capabilities = new CommandInfo.CapabilitiesT ();
 
-			cpblts.nIsLogoffAllowed = '\u0001';
+			capabilities.nIsLogoffAllowed = '\u0001';
 			
 			if (Win32api.GetUserShutdownCapabilities () == 0) {
-				cpblts.nIsRebootAllowed = '\u0001';
-				cpblts.nIsShutdownAllowed = '\u0001';
+				capabilities.nIsRebootAllowed = '\u0001';
+				capabilities.nIsShutdownAllowed = '\u0001';
 			}else{
-				cpblts.nIsRebootAllowed = '\0';
-				cpblts.nIsShutdownAllowed = '\0';
+				capabilities.nIsRebootAllowed = '\0';
+				capabilities.nIsShutdownAllowed = '\0';
 			}
-			Object obj = cpblts;
+			Object obj = capabilities;
 			byte[] data = Utility.StructureToByteArray (ref obj);
 
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
@@ -1082,13 +1082,13 @@ namespace PocketCloudAgent
 				return -1;
 			}
 			
-			Guid g = Guid.NewGuid ();
+			Guid shareKey = Guid.NewGuid ();
 			try{
 				List<int> commands = new List<int> ();
                 commands.Add ((int) CommandInfo.CmdBase.CLIENT_GETFILEINFO);
                 commands.Add ((int) CommandInfo.CmdBase.CLIENT_GETRAWFILEDATA);
                 commands.Add ((int) CommandInfo.CmdBase.CLIENT_GETRAWFILEINFO);
-				if (wysebAccessList.AddAccess (g.ToString (), filename, ref commands) != (int)FileExpErrors.ERR_SUCCESS) {
+				if (wysebAccessList.AddAccess (shareKey.ToString (), filename, ref commands) != (int)FileExpErrors.ERR_SUCCESS) {
 					response.key = "";
 					response.status = (int)FileExpErrors.ERR_ACCESS_DENIED;
 					SendFileShareResponse(seqno, ref response);
@@ -1101,7 +1101,7 @@ namespace PocketCloudAgent
 				return -1;
 			}
 
-			response.key = g.ToString();
+			response.key = shareKey.ToString();
 			response.status = (int)FileExpErrors.ERR_SUCCESS;
 			
 			SendFileShareResponse(seqno, ref response);
@@ -1484,7 +1484,7 @@ namespace PocketCloudAgent
 		//------------------------------------
 		public void CopyPasteFolder(string srcfolder, string targetfolder)
 		{
-			string basedir = "";
+			string fileName = "";
 			string dest = "";
 			
 			try{
@@ -1494,8 +1494,8 @@ namespace PocketCloudAgent
 				
 				string[] files = Directory.GetFiles(srcfolder);
 				foreach(string file in files){
-					basedir = Path.GetFileName(file);
-					dest = Path.Combine(targetfolder, basedir);
+					fileName = Path.GetFileName(file);
+					dest = Path.Combine(targetfolder, fileName);
 					
 					try{
 						File.Copy(file, dest, true);
@@ -1507,8 +1507,8 @@ namespace PocketCloudAgent
 			
 			string[] dirs = Directory.GetDirectories(srcfolder);
 			foreach(string dir in dirs){
-				string basedir1 = Path.GetFileName(dir);
-				dest = Path.Combine(targetfolder, basedir1);
+				string dirName = Path.GetFileName(dir);
+				dest = Path.Combine(targetfolder, dirName);
 				CopyPasteFolder(dir, dest);
 			}
 		}
@@ -1605,14 +1605,14 @@ namespace PocketCloudAgent
 						
 						search_req.fileType = BitConverter.ToInt32(request, offset);
 						offset += sizeof(int);
-						int cap = BitConverter.ToInt32(request, offset);
+						int searchStringLen = BitConverter.ToInt32(request, offset);
 						offset += sizeof(int);
-						int cfn = BitConverter.ToInt32(request, offset);
+						int folderNameLen = BitConverter.ToInt32(request, offset);
 						offset += sizeof(int);
-						search_req.searchString = System.Text.Encoding.UTF8.GetString(request, offset, cap);
-						offset += cap;
-						search_req.folderName = System.Text.Encoding.UTF8.GetString(request, offset, cfn);
-						offset += cfn;
+						search_req.searchString = System.Text.Encoding.UTF8.GetString(request, offset, searchStringLen);
+						offset += searchStringLen;
+						search_req.folderName = System.Text.Encoding.UTF8.GetString(request, offset, folderNameLen);
+						offset += folderNameLen;
 						
 						search_req.sequenceNumber = command.nSeqNo;
 						search_req.moreTagNeeded = true;
@@ -1951,11 +1951,11 @@ namespace PocketCloudAgent
 		public void GetTSPolicyValues(int nSeqNo){
 			try{
 				
-				CommandInfo.TSPolicyValues temp = new CommandInfo.TSPolicyValues();
-				temp.drivemapenabled = isDriveMapped;
-				temp.printingenabled = isPrintRedirEnabled;
+				CommandInfo.TSPolicyValues policy = new CommandInfo.TSPolicyValues();
+				policy.drivemapenabled = isDriveMapped;
+				policy.printingenabled = isPrintRedirEnabled;
 				
-				string json_data = JsonMapper.ToJson(temp);
+				string json_data = JsonMapper.ToJson(policy);
 				
 				byte[] bytedata = System.Text.Encoding.UTF8.GetBytes(json_data);
 				
@@ -2335,12 +2335,12 @@ namespace PocketCloudAgent
 
 			if (isBaseFolder || infoReq.fileNameLen == 0 || infoReq.fileName == null) {
 
-				string[] tempfolderlist = GetFolderList (allpath);
+				string[] allfolderlist = GetFolderList (allpath);
 				string[] curfolderlist = GetFolderList (curpath);
 
 				alllist = new string [3][];
 
-				alllist [0] = RemoveFolderDuplication (tempfolderlist, curfolderlist);
+				alllist [0] = RemoveFolderDuplication (allfolderlist, curfolderlist);
 				alllist [1] = GetFileList (allpath);
 				alllist [2] = GetFileList (curpath);
 
@@ -2364,10 +2364,10 @@ namespace PocketCloudAgent
 
 				alllist = new string [3][];
 
-				string[] tempfolderlist = GetFolderList (allfolder);
+				string[] allfolderlist = GetFolderList (allfolder);
 				string[] curfolderlist = GetFolderList (curfolder);
 
-				alllist [0] = RemoveFolderDuplication (tempfolderlist, curfolderlist);
+				alllist [0] = RemoveFolderDuplication (allfolderlist, curfolderlist);
 				alllist [1] = GetFileList (allfolder);
 				alllist [2] = GetFileList (curfolder);
 
@@ -2964,44 +2964,44 @@ namespace PocketCloudAgent
 				Utility.LogMessage("GetFileData : [Request] chunk id =" + request.ChunkId);
 
 				int headersize = sizeof(Int32) + sizeof(Int32) + sizeof(Int32);
-				byte[] senddata = new byte[headersize + CHUNK_SIZE];
-				Array.Clear (senddata, 0, headersize + CHUNK_SIZE);
+				byte[] chunkBuffer = new byte[headersize + CHUNK_SIZE];
+				Array.Clear (chunkBuffer, 0, headersize + CHUNK_SIZE);
 
 				string actualpath = (string)(fileInfoHashTable[request.TransId]);
 				
 				System.IO.FileStream file = new System.IO.FileStream(actualpath, FileMode.Open, FileAccess.Read);
 				file.Seek((long)request.ChunkId * CHUNK_SIZE, System.IO.SeekOrigin.Begin);
 				
-				int size = file.Read(senddata, headersize, CHUNK_SIZE);
+				int size = file.Read(chunkBuffer, headersize, CHUNK_SIZE);
 				file.Close();
 				
 				byte[] tmpdata = BitConverter.GetBytes(request.TransId);
-				Array.Copy(tmpdata, senddata, tmpdata.Length);
+				Array.Copy(tmpdata, chunkBuffer, tmpdata.Length);
 				
-				int size_tmp = tmpdata.Length;
+				int dataSize = tmpdata.Length;
 				
 				tmpdata = BitConverter.GetBytes(request.ChunkId);
-				Array.Copy(tmpdata, 0, senddata, size_tmp, tmpdata.Length);
-				size_tmp += tmpdata.Length;
+				Array.Copy(tmpdata, 0, chunkBuffer, dataSize, tmpdata.Length);
+				dataSize += tmpdata.Length;
 				
 				tmpdata = BitConverter.GetBytes(size);
-				Array.Copy(tmpdata, 0, senddata, size_tmp, tmpdata.Length);
-				size_tmp += tmpdata.Length;
+				Array.Copy(tmpdata, 0, chunkBuffer, dataSize, tmpdata.Length);
+				dataSize += tmpdata.Length;
 				
-				size_tmp += size;
+				dataSize += size;
 
 				Utility.LogMessage("GetFileData : [Sending] chunk id:" + request.ChunkId);
 
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 				commandt.nSeqNo = nSeqNo;
-				commandt.nDataSize = (Int32)size_tmp;
+				commandt.nDataSize = (Int32)dataSize;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETRAWFILEDATA;
 
-				byte[] sendData = senddata;
-				if(size_tmp < headersize + CHUNK_SIZE){
-					sendData = new byte[size_tmp];
-					Array.Copy(senddata, sendData, size_tmp);
+				byte[] sendData = chunkBuffer;
+				if(dataSize < headersize + CHUNK_SIZE){
+					sendData = new byte[dataSize];
+					Array.Copy(chunkBuffer, sendData, dataSize);
 				}
 				
 				return channel_obj.SendVirtualChannelCommand (ref commandt, sendData, -1);
@@ -3383,12 +3383,12 @@ namespace PocketCloudAgent
 					case CommandInfo.FileType.AUDIOFILES:
 					case CommandInfo.FileType.VIDEOFILES:
 					case CommandInfo.FileType.IMAGEFILES:
-						ArrayList mybuildin = new ArrayList();
+						ArrayList matchingFiles = new ArrayList();
 						string[] extensionList = Utility.GetFileTypeExtensionList(type);
 						foreach(string extension in extensionList){
-							mybuildin.AddRange(dir.GetFiles("*" + extension));
+							matchingFiles.AddRange(dir.GetFiles("*" + extension));
 						}
-						fsArray = (FileSystemInfo[])mybuildin.ToArray(typeof(FileSystemInfo)); 
+						fsArray = (FileSystemInfo[])matchingFiles.ToArray(typeof(FileSystemInfo)); 
 					break;
 				}
 
@@ -3416,13 +3416,13 @@ namespace PocketCloudAgent
 		private int AddRecordsToJson(string basefolder, int seqno, bool moretagneeded, FileSystemInfo[] filelist, int filelength, int startoffset, int endoffset)
 		{
 			
-			bool isFile = false;
+			bool partialPath = false;
 			
 			if(!Utility.IsStringEmpty(basefolder)){
 				if(!basefolder.EndsWith(Path.DirectorySeparatorChar.ToString ())){
 					basefolder = basefolder + Path.DirectorySeparatorChar.ToString ();
 				}
-				isFile = true;
+				partialPath = true;
 			}
 			
 			string modifieddate = "";
@@ -3440,7 +3440,7 @@ namespace PocketCloudAgent
 			for (int i = startoffset; i < filelength && i < endoffset ; i++) {
 				
 				try{
-					AddFileDetailsToJson (filelist[i].FullName, isFile, moretagneeded);
+					AddFileDetailsToJson (filelist[i].FullName, partialPath, moretagneeded);
 				}catch(Exception ex){
 					Utility.LogMessage("AddRecordsToJson : " + ex.Message);
 				}
