@@ -503,7 +503,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.SERVER_GETSERVERCAPABILITES;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -592,8 +592,7 @@ namespace PocketCloudAgent
 				
 				case (int)CommandInfo.CmdBase.CLIENT_GETICONDATA: {
 
-					CommandInfo.IconRequest request = new CommandInfo.IconRequest();
-					object obj = request;
+					object obj = new CommandInfo.IconRequest();
 
 					Utility.GetObjectFromJson(json_data, ref obj);
 					int iconIndex = ((CommandInfo.IconRequest)obj).II;
@@ -766,7 +765,7 @@ namespace PocketCloudAgent
 							return;
 						}
 						
-						client.UploadFileAsync(new System.Uri(httpPostRequest.webLocation), "post", localPath, (object)thread_params);
+						client.UploadFileAsync(new System.Uri(httpPostRequest.webLocation), "post", localPath, thread_params);
 								
 					}
 					catch(System.Net.WebException webEx){
@@ -815,7 +814,7 @@ namespace PocketCloudAgent
 							localPath = Utility.GetDuplicateFilename(localPath);
 						}
 						
-						client.DownloadFileAsync(new System.Uri(getFileRequest.webLocation), localPath, (object)thread_params);
+						client.DownloadFileAsync(new System.Uri(getFileRequest.webLocation), localPath, thread_params);
 								
 					}
 					catch(System.Net.WebException webEx){
@@ -842,9 +841,8 @@ namespace PocketCloudAgent
 					param.wysebChannel = wysebChannel;
 					param.seqNo = command.nSeqNo;
 					
-					object thread_param = param;
 					lock(fileuploadSyncObj){
-						fileUploadRequest.Enqueue (thread_param);
+						fileUploadRequest.Enqueue (param);
 					}
 					uploadEvent.Set();
 					break;
@@ -1116,7 +1114,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)sendData.Length;
+			commandt.nDataSize = sendData.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_FILESHARE;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, sendData, -1);
@@ -1132,7 +1130,7 @@ namespace PocketCloudAgent
 				if(Utility.IsStringEmpty(actualpath)){
 					CommandInfo.CommandT emptycommandt = new CommandInfo.CommandT ();
 					emptycommandt.nSeqNo = seqno;
-					emptycommandt.nDataSize = (Int32)0;
+					emptycommandt.nDataSize = 0;
 					emptycommandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETFILEINFO;
 					wysebChannel.SendVirtualChannelCommand (ref emptycommandt, null, -1);
 					return;
@@ -1177,7 +1175,7 @@ namespace PocketCloudAgent
 				
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 				commandt.nSeqNo = seqno;
-				commandt.nDataSize = (Int32)sendData.Length;
+				commandt.nDataSize = sendData.Length;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETFILEINFO;
 				wysebChannel.SendVirtualChannelCommand (ref commandt, sendData, -1);
 			}
@@ -1187,7 +1185,7 @@ namespace PocketCloudAgent
 				
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 				commandt.nSeqNo = seqno;
-				commandt.nDataSize = (Int32)0;
+				commandt.nDataSize = 0;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETFILEINFO;
 				wysebChannel.SendVirtualChannelCommand (ref commandt, null, -1);
 				return;
@@ -1250,7 +1248,7 @@ namespace PocketCloudAgent
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 				commandt.nSeqNo = seqno;
-				commandt.nDataSize = (Int32)sendData.Length;
+				commandt.nDataSize = sendData.Length;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_PROGRESS;
 
 				wysebChannel.SendVirtualChannelCommand(ref commandt, sendData, -1);
@@ -1321,7 +1319,7 @@ namespace PocketCloudAgent
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 				commandt.nSeqNo = seqno;
-				commandt.nDataSize = (Int32)sendData.Length;
+				commandt.nDataSize = sendData.Length;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_HTTPGETFILE;
 
 				wysebChannel.SendVirtualChannelCommand(ref commandt, sendData, -1);
@@ -1346,7 +1344,7 @@ namespace PocketCloudAgent
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 				commandt.nSeqNo = seqno;
-				commandt.nDataSize = (Int32)sendData.Length;
+				commandt.nDataSize = sendData.Length;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_HTTPPOSTFILE;
 
 				wysebChannel.SendVirtualChannelCommand(ref commandt, sendData, -1);
@@ -1528,7 +1526,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)sendData.Length;
+			commandt.nDataSize = sendData.Length;
 			commandt.nCommandId = commandid;
 			
 			wysebChannel.SendVirtualChannelCommand(ref commandt, sendData, -1);
@@ -1762,9 +1760,8 @@ namespace PocketCloudAgent
 					param.wysebChannel = wysebChannel;
 					param.seqNo = command.nSeqNo;
 					
-					object thread_param = param;
 					lock(fileuploadSyncObj){
-						fileUploadRequest.Enqueue (thread_param);
+						fileUploadRequest.Enqueue (param);
 					}
 					uploadEvent.Set();
 
@@ -1809,8 +1806,7 @@ namespace PocketCloudAgent
 						if(fileUploadRequest.Count <= 0){
 							continue;
 						}
-						object thread_param = fileUploadRequest.Dequeue ();
-						param = (WPCUploadParams)thread_param;
+						param = (WPCUploadParams)fileUploadRequest.Dequeue ();
 					}
 					try{
 						ProcessClientUploadDataReq (param.seqNo, param.request);
@@ -1846,8 +1842,7 @@ namespace PocketCloudAgent
 						if(fileDownloadRequest.Count <= 0){
 							continue;
 						}
-						object threaad_param = fileDownloadRequest.Dequeue ();
-						param = (WPCThreadPoolParams)threaad_param;
+						param = (WPCThreadPoolParams)fileDownloadRequest.Dequeue ();
 					}
 					try{
 						if(GetFileData (param.wysebChannel, param.seqNo, param.jsonRequest) != 0){
@@ -2089,7 +2084,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = nSeqNo;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int) CommandInfo.CmdBase.CLIENT_SHOWACTIVEWINDOW;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2188,7 +2183,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = nSeqNo;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETBASEFOLDERLIST;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2202,8 +2197,7 @@ namespace PocketCloudAgent
                 	"Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders";
                 RegistryKey basekey = Registry.LocalMachine;
 				basekey = basekey.OpenSubKey (strRegMachineKey, false);
-				String path = (String)basekey.GetValue("Common Programs", "");
-				return path;
+				return (String)basekey.GetValue("Common Programs", "");
 			}
 			catch(Exception){
 				return "";
@@ -2217,8 +2211,7 @@ namespace PocketCloudAgent
                 	"Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Shell Folders";
                 RegistryKey basekey = Registry.CurrentUser;
 				basekey = basekey.OpenSubKey (strRegMachineKey, false);
-				String path = (String)basekey.GetValue("Programs", "");
-				return path;
+				return (String)basekey.GetValue("Programs", "");
 			}
 			catch(Exception){
 				return "";
@@ -2228,8 +2221,7 @@ namespace PocketCloudAgent
 		public string[] GetFolderList (string basefolder) {
 		
 			try{
-				string[] dirlist = Directory.GetDirectories(basefolder);
-				return dirlist;
+				return Directory.GetDirectories(basefolder);
 			}
 			catch(Exception){
 			}
@@ -2239,8 +2231,7 @@ namespace PocketCloudAgent
 		public string[] GetFileList (string basefolder) {
 		
 			try{
-			string[] filelist = Directory.GetFiles(basefolder);
-			return filelist;
+			return Directory.GetFiles(basefolder);
 			}
 			catch(Exception){
 			}
@@ -2257,7 +2248,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = nSeqNo;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETALLPROGRAMS;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2550,7 +2541,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = nSeqNo;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETMRUAPPLICATION;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2559,13 +2550,10 @@ namespace PocketCloudAgent
 		
 		public int IncrementMRUApplication(string programname){
 			if(MRUAppDict.ContainsKey(programname)){
-				int recent_count = MRUAppDict[programname];
-				recent_count++;
-				MRUAppDict[programname] = recent_count;
+				MRUAppDict[programname]++;
 			}
 			else{
-				int recent_count = 1;
-				MRUAppDict.Add(programname, recent_count);
+				MRUAppDict.Add(programname, 1);
 			}
 			return 0;
 		}
@@ -2596,7 +2584,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = nSeqNo;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int) CommandInfo.CmdBase.SERVER_SHOWWINDOW;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2613,7 +2601,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)sendData.Length;
+			commandt.nDataSize = sendData.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETRAWFILEINFO;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, sendData, -1);
@@ -2810,7 +2798,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int) CommandInfo.CmdBase.CLIENT_UPLOAD_COMPLETE;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2828,7 +2816,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int) CommandInfo.CmdBase.CLIENT_UPLOAD;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -2847,7 +2835,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = seqno;
-			commandt.nDataSize = (Int32)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int) CommandInfo.CmdBase.CLIENT_UPLOADINIT;
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
 		}
@@ -2995,7 +2983,7 @@ namespace PocketCloudAgent
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 				commandt.nSeqNo = nSeqNo;
-				commandt.nDataSize = (Int32)dataSize;
+				commandt.nDataSize = dataSize;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETRAWFILEDATA;
 
 				byte[] sendData = chunkBuffer;
@@ -3049,7 +3037,7 @@ namespace PocketCloudAgent
 			CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 			commandt.nSeqNo = nSeqNo;
-			commandt.nDataSize = (int)data.Length;
+			commandt.nDataSize = data.Length;
 			commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_GETPRINTERS;
 
 			wysebChannel.SendVirtualChannelCommand (ref commandt, data, -1);
@@ -3111,7 +3099,7 @@ namespace PocketCloudAgent
 				CommandInfo.CommandT commandt = new CommandInfo.CommandT ();
 
 				commandt.nSeqNo = nSeqNo;
-				commandt.nDataSize = (int)data.Length;
+				commandt.nDataSize = data.Length;
 				commandt.nCommandId = (int)CommandInfo.CmdBase.CLIENT_PRINTFILE;
 
 				wysebchannel.SendVirtualChannelCommand (ref commandt, data, -1);
