@@ -276,11 +276,11 @@ namespace PocketCloudAgent
 
                 if (loopcount < startoffset)
                 {
-                    InitializeJson("", Environment.MachineName, modifieddate, 0, 0, 0, 0);
+                    InitializeJson("", Environment.MachineName, modifieddate, 0, 0, 0, (int)CommandInfo.Error.NO_ERROR);
                     FinalizeJson();
                     return 0;
                 }
-                InitializeJson("", Environment.MachineName, modifieddate, resultcount, loopcount - startoffset, startoffset, 0);
+                InitializeJson("", Environment.MachineName, modifieddate, resultcount, loopcount - startoffset, startoffset, (int)CommandInfo.Error.NO_ERROR);
 
                 for (int index = startoffset; index < loopcount; index++)
                 {
@@ -468,7 +468,7 @@ namespace PocketCloudAgent
                     }
 
                     String folderpath = fObj.folderpath;
-                    if (!Utility.CompareString(fObj.id, "Normal"))
+                    if (!Utility.CompareString(fObj.id, CommandInfo.NORMAL_ID))
                     {
                         if (applicationType == CommandInfo.AppType.APPTYPE_APPLICATION)
                         {
@@ -596,7 +596,7 @@ namespace PocketCloudAgent
         public int SendSearchResultToClient(CommandInfo.SearchReqT request)
         {
             seqNumber = request.sequenceNumber;
-            if (request.fileType == 1)
+            if (request.fileType == (int)CommandInfo.FileType.MOREDATA)
             {
                 request.offset = lastSendIndex;
             }
@@ -756,7 +756,7 @@ namespace PocketCloudAgent
         {
             this.lastSendIndex = offset;
             CommandInfo.FileExplorerInfoT obj = new CommandInfo.FileExplorerInfoT();
-            obj.nFileType = 1;
+            obj.nFileType = (int)CommandInfo.FileType.MOREDATA;
             obj.nCategoryId = 0;
             obj.FileName = "";
             obj.nFileNameLen = 0;

@@ -462,7 +462,7 @@ namespace PocketCloudAgent
 			int status = -1;
 			if ((status = vboost.StartVideoStreaming (true)) == (int)CommandInfo.VbstatusError.COMPLETED) {
 				string url = streamId + "/" + vboost.playlistName;
-				vboost.SendResponse (seqno, url, 0, 0);
+				vboost.SendResponse (seqno, url, 0, (int)CommandInfo.VbstatusError.COMPLETED);
 			} else {
 				vboost.SendResponse (seqno, "", 0, status);
 			}
@@ -741,7 +741,7 @@ namespace PocketCloudAgent
 					
 						if(isDriveMapped == 0){
 							Utility.LogMessage("Terminal Service Policy does not allow us to download");
-							SendPostStatus(-104, "Group Policy Denied", httpPostRequest.transId, command.nSeqNo);
+							SendPostStatus((int)FileExpErrors.ERR_GROUPPOLICY_DENIED, "Group Policy Denied", httpPostRequest.transId, command.nSeqNo);
 							return;
 						}
 					
@@ -792,7 +792,7 @@ namespace PocketCloudAgent
 					
 						if(isDriveMapped == 0){
 							Utility.LogMessage("Terminal Service Policy does not allow us to download");
-							SendHttpGetStatus(-104, getFileRequest.transId, command.nSeqNo);
+							SendHttpGetStatus((int)FileExpErrors.ERR_GROUPPOLICY_DENIED, getFileRequest.transId, command.nSeqNo);
 							return;
 						}
 						
@@ -3130,7 +3130,7 @@ namespace PocketCloudAgent
 
 							string foldername = folder.folderpath;
 
-							if(Utility.CompareString(folder.id, "Normal") == false){
+							if(Utility.CompareString(folder.id, CommandInfo.NORMAL_ID) == false){
 								if(applicationType == CommandInfo.AppType.APPTYPE_APPLICATION){
 									foldername = Utility.GetUserSpecialFolderPath(folder.id);
 									
