@@ -134,7 +134,7 @@ namespace PocketCloudAgent
                     } catch { }
                 }
                 if (iconFileSize > (50 * 1024 * 1024)) {
-                    IComparer comparer = new LastAccessDateComparer(false);
+                    IComparer comparer = new LastWriteTimeComparer(false);
                     Array.Sort(files, comparer);
                     int deleteCount = (files.Length/2);
                     foreach (FileInfo file in files) {
@@ -154,9 +154,9 @@ namespace PocketCloudAgent
         /// Orders by LastWriteTime. false gives ascending order, oldest first. A null or
         /// non-FileSystemInfo item sorts as earliest.
         /// </summary>
-        private class LastAccessDateComparer : System.Collections.IComparer {
+        private class LastWriteTimeComparer : System.Collections.IComparer {
             private bool descOrder;
-            public LastAccessDateComparer(bool desc) {
+            public LastWriteTimeComparer(bool desc) {
                 this.descOrder = desc;
             }
             public int Compare(Object info1, Object info2) {
@@ -206,7 +206,7 @@ namespace PocketCloudAgent
             } catch { }
         }
 
-        private bool ContainItemInItemQueue(int key) {
+        private bool ContainsItemInIconTable(int key) {
             try {
                 lock (iconTableSyncObject) {
                     return iconTable.Contains(key);
@@ -234,7 +234,7 @@ namespace PocketCloudAgent
             } catch { }
             return null;
         }
-        private void SetMessageDataFromQueue(IconMessageQueueData data) {
+        private void AddMessageDataToQueue(IconMessageQueueData data) {
             try {
                 lock (iconMessageLock) {
                     iconMessageQueue.Enqueue(data);
@@ -286,7 +286,7 @@ namespace PocketCloudAgent
                 IconMessageQueueData data = new IconMessageQueueData();
                 data.filepath = filepath;
                 data.iconindex = iconindex;
-                SetMessageDataFromQueue(data);
+                AddMessageDataToQueue(data);
                 iconFetchEvent.Set();
             } catch (Exception e) {
                 Utility.LogMessage("FetchIcon exception: " + e.Message);
@@ -385,7 +385,7 @@ namespace PocketCloudAgent
 
             // int.MinValue stays negative after negation.
             if (key < 0) key = -key;
-            if (ContainItemInItemQueue(key)) return key;
+            if (ContainsItemInIconTable(key)) return key;
             IconInformation iconinfo = new IconInformation();
 
             iconinfo.bitmap = bitmap;
@@ -413,14 +413,14 @@ namespace PocketCloudAgent
         // Only used for xp
         public int GetFileIconIndexFromWinXP(String filepath) {
             try {
-                Icon icon_128x128;
+                Icon largeIcon;
                 if (Utility.IsFileOrDirectory(filepath) == CommandInfo.FileType.FOLDER) {
-                    icon_128x128 = GetSpecialFolderIcon(filepath, IconHelper.IconSize.Large);
+                    largeIcon = GetSpecialFolderIcon(filepath, IconHelper.IconSize.Large);
                 } else {
-                    icon_128x128 = GetFileIcon(filepath, IconHelper.IconSize.Large, false);
+                    largeIcon = GetFileIcon(filepath, IconHelper.IconSize.Large, false);
                 }
 
-                Bitmap bitmap = icon_128x128.ToBitmap();
+                Bitmap bitmap = largeIcon.ToBitmap();
 
                 return StoreIconToHashTable(bitmap, false);
             } catch (Exception e) {
@@ -457,26 +457,26 @@ namespace PocketCloudAgent
         }
 
         /// <summary>
-        /// Runs on the worker thread. Here thumbnail is true when the code fell back to the 96x96
-        /// icon. That flag triggers the flip, and the saved isThumbNail is its inverse.
+        /// Runs on the worker thread. When the code fell back to the 96x96 icon, isIcon triggers
+        /// the flip, and the saved isThumbNail is its inverse.
         /// </summary>
         public int StoreIconToQueue(int iconindex, String filepath) {
             try {
-                bool thumbnail = false;
+                bool isIcon = false;
 
                 Bitmap bitmap;
                 IntPtr nativehandle = IntPtr.Zero;
                 // A UTF-8 path with an explicit byte count and no terminator.
-                byte[] length = System.Text.Encoding.UTF8.GetBytes(filepath);
+                byte[] pathBytes = System.Text.Encoding.UTF8.GetBytes(filepath);
 
-                nativehandle = GetThumbnail(nativeObject, length, length.Length, 512, 512);
+                nativehandle = GetThumbnail(nativeObject, pathBytes, pathBytes.Length, 512, 512);
                 if ( nativehandle == IntPtr.Zero ) {
-                    thumbnail = true;
-                    nativehandle = GetIcon(nativeObject, length, length.Length, 96, 96);
+                    isIcon = true;
+                    nativehandle = GetIcon(nativeObject, pathBytes, pathBytes.Length, 96, 96);
                 }
                 if (nativehandle != IntPtr.Zero) {
-                    bitmap = CopyHBitmapToBitmap(nativehandle, thumbnail);
-                    bool isThumbNail = !thumbnail;
+                    bitmap = CopyHBitmapToBitmap(nativehandle, isIcon);
+                    bool isThumbNail = !isIcon;
                     // The final isThumbNail stays true only for non-folder, non-shortcut files
                     // that are video, audio or ".jpg". Those are saved as .thumb and served as
                     // JPEG. A file with no extension is not ".jpg".
@@ -516,21 +516,21 @@ namespace PocketCloudAgent
         // XP to win7 Need to call different method
         public int GetFileIconIndexFromWin7(String filepath) {
             try {
-                bool thumbnail = false;
+                bool isIcon = false;
 
                 Bitmap bitmap;
                 IntPtr nativehandle = IntPtr.Zero;
-                byte[] length = System.Text.Encoding.UTF8.GetBytes(filepath);
+                byte[] pathBytes = System.Text.Encoding.UTF8.GetBytes(filepath);
 
-                nativehandle = GetThumbnail(nativeObject, length, length.Length, 32, 32);
+                nativehandle = GetThumbnail(nativeObject, pathBytes, pathBytes.Length, 32, 32);
                 if ( nativehandle == IntPtr.Zero ) {
-                    thumbnail = true;
-                    nativehandle = GetIcon(nativeObject, length, length.Length, 32, 32);
+                    isIcon = true;
+                    nativehandle = GetIcon(nativeObject, pathBytes, pathBytes.Length, 32, 32);
                 }
                 if (nativehandle != IntPtr.Zero) {
-                    bitmap = CopyHBitmapToBitmap(nativehandle, thumbnail);
+                    bitmap = CopyHBitmapToBitmap(nativehandle, isIcon);
                     int  iconindex = CalculateIconHashIndex( bitmap);
-                    if (!ContainItemInItemQueue(iconindex)) {
+                    if (!ContainsItemInIconTable(iconindex)) {
                         FetchIcon( iconindex, filepath );
                     }
                     return iconindex;
@@ -608,7 +608,7 @@ namespace PocketCloudAgent
                     if ( iconinfo == null ) {
                         // When the queue is empty nothing more will arrive, so take whatever the
                         // table holds and stop waiting.
-                        while (!ContainItemInItemQueue(index)) {
+                        while (!ContainsItemInIconTable(index)) {
                             Utility.LogMessage("Could not find the icon with index(waiting for 1000ms): " + index);
                             if (GetMessageIconCount() > 0) {
                                 iconAvailEvent.WaitOne(1000, false);
@@ -640,20 +640,20 @@ namespace PocketCloudAgent
                     }
                 }
 
-                Bitmap tmpbitmap = iconinfo.bitmap;
+                Bitmap cachedBitmap = iconinfo.bitmap;
                 Bitmap bitmap;
                 Size iconsize = new Size(width, height);
                 // Rescaled only when the size differs. The aspect ratio is not kept.
-                if ( tmpbitmap.Size != iconsize ) {
+                if ( cachedBitmap.Size != iconsize ) {
                     bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
                     Graphics g = Graphics.FromImage(bitmap);
                     g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;                    
-                    g.DrawImage(tmpbitmap, 0, 0, width, height);
+                    g.DrawImage(cachedBitmap, 0, 0, width, height);
                     g.Dispose();
                 } else {
-                    bitmap = tmpbitmap;
+                    bitmap = cachedBitmap;
                 }
                 ImageConverter converter = new ImageConverter();
                 converter.ConvertTo(bitmap, typeof(byte[]));
@@ -665,7 +665,7 @@ namespace PocketCloudAgent
                 } else {
                     bitmap.Save(stream, ImageFormat.Png);
                 }
-                if (bitmap != tmpbitmap) bitmap.Dispose();
+                if (bitmap != cachedBitmap) bitmap.Dispose();
                 icon_buffer = stream.ToArray();
                 return index;
             } catch (Exception e) {

@@ -653,7 +653,7 @@ namespace PocketCloudAgent
 
         private void PopulateSearchResult(OleDbDataReader myDataReader, ref uint count, uint alignment, int chapterDepth)
         {
-            Boolean isdirectory = false;
+            Boolean isChapter = false;
             try
             {
                 while (myDataReader.Read())
@@ -676,11 +676,11 @@ namespace PocketCloudAgent
                                         fileType = (String)myDataReader.GetValue(j);
                                         break;
                                 }
-                                isdirectory = false;
+                                isChapter = false;
                             }
                             else
                             {
-                                isdirectory = true;
+                                isChapter = true;
                             }
                         }
                         else
@@ -691,7 +691,7 @@ namespace PocketCloudAgent
 
                     if (chapterDepth >= 0)
                     {
-                        if (!isdirectory)
+                        if (!isChapter)
                         {
                             if (!Utility.IsFileOrDirectoryHidden(filePath))
                             {
