@@ -60,7 +60,6 @@ namespace PocketCloudAgent
                 if (IconSize.Small == size) flags += ShellHelper.SHGFI_SMALLICON; else flags += ShellHelper.SHGFI_LARGEICON;
                 ShellHelper.SHFILEINFO shfi = new ShellHelper.SHFILEINFO();
                 ShellHelper.SHGetFileInfo(name, 0, ref shfi, (uint)Marshal.SizeOf(shfi), flags);
-                Icon streamIcon = Icon.FromHandle(shfi.hIcon);
                 Icon icon = (Icon)Icon.FromHandle(shfi.hIcon).Clone();
                 User32.DestroyIcon(shfi.hIcon);
                 return icon;
@@ -434,7 +433,7 @@ namespace PocketCloudAgent
         /// </summary>
         public Bitmap ResizeBitmap(Bitmap b, int nWidth, int nHeight) {
             Bitmap result = new Bitmap(nWidth, nHeight);
-            using (Graphics g = Graphics.FromImage((Image)result)) {
+            using (Graphics g = Graphics.FromImage(result)) {
                 g.DrawImage(b, 0, 0, nWidth, nHeight);
             }
             return result;

@@ -147,13 +147,13 @@ namespace PocketCloudAgent
                 do
                 {
                     CSearchRoot root = new CSearchRootClass();
-                    rootEnum.Next((uint)1, out root, ref numFetched);
-                    if ((numFetched > (uint)0) && (root.RootURL.StartsWith(@"mapi://")))
+                    rootEnum.Next(1, out root, ref numFetched);
+                    if ((numFetched > 0) && (root.RootURL.StartsWith(@"mapi://")))
                     {
                         return root.RootURL;
                     }
                 }
-                while (numFetched > (uint)0);
+                while (numFetched > 0);
             }
             catch (Exception)
             {
@@ -290,7 +290,7 @@ namespace PocketCloudAgent
 
                 if (moreTagNeeded && resultcount > loopcount)
                 {
-                    AddMoreTag(loopcount - 0);
+                    AddMoreTag(loopcount);
                 }
 
                 FinalizeJson();
