@@ -61,8 +61,8 @@ namespace PocketCloudAgent
         }
 
         private object critsec = new object();
-        private System.Threading.AutoResetEvent syncEvent = new System.Threading.AutoResetEvent(false);
-        private System.Threading.AutoResetEvent blockEvent = new System.Threading.AutoResetEvent(false);
+        private System.Threading.AutoResetEvent dataAvailableEvent = new System.Threading.AutoResetEvent(false);
+        private System.Threading.AutoResetEvent spaceAvailableEvent = new System.Threading.AutoResetEvent(false);
 
         public CircularBufferStream(int capacity)
         {
@@ -101,8 +101,8 @@ namespace PocketCloudAgent
                 // never be satisfied and blocks until the stream is disposed.
                 while (availableBytes < count)
                 {
-                    syncEvent.WaitOne();
-                    // Disposal sets syncEvent to wake a blocked reader, which then returns 0.
+                    dataAvailableEvent.WaitOne();
+                    // Disposal sets dataAvailableEvent to wake a blocked reader, which then returns 0.
                     if (!this.canRead)              
                         return 0;
 
@@ -142,7 +142,7 @@ namespace PocketCloudAgent
                     }
                 }
                 // Wakes a writer that is waiting for free space.
-                blockEvent.Set();
+                spaceAvailableEvent.Set();
                 return count;     
             }
             catch (Exception)
@@ -160,13 +160,13 @@ namespace PocketCloudAgent
                 remainingSpace = GetRemainingSpace();
             }
 
-            // Polls every 500 ms as well as on blockEvent, so the writer rechecks free space even
-            // if a wake-up signal is missed. A write that would leave no byte free waits, so that
-            // equal offsets always mean empty; disposal ends the wait.
+            // Polls every 500 ms as well as on spaceAvailableEvent, so the writer rechecks free
+            // space even if a wake-up signal is missed. A write that would leave no byte free
+            // waits, so that equal offsets always mean empty; disposal ends the wait.
             while (remainingSpace <= count && this.canWrite)
             {
-                blockEvent.Reset();
-                blockEvent.WaitOne(500, false);
+                spaceAvailableEvent.Reset();
+                spaceAvailableEvent.WaitOne(500, false);
 
                 lock (critsec)
                 {
@@ -198,7 +198,7 @@ namespace PocketCloudAgent
                 }
             }
 
-            this.syncEvent.Set();
+            this.dataAvailableEvent.Set();
         }
 
         public new void Dispose()
@@ -214,8 +214,8 @@ namespace PocketCloudAgent
             this.canRead = false;
             this.canWrite = false;
 
-            this.syncEvent.Set();
-            this.blockEvent.Set();
+            this.dataAvailableEvent.Set();
+            this.spaceAvailableEvent.Set();
         }
 
         public override void Close()

@@ -19,17 +19,17 @@ namespace PocketCloudAgent
                 if (debugType == 1)//write file
                 {
                     _wysedebugcallback = new TalnerelPrintDebug(TalnerelPrintFile);
-                    StringBuilder tempDirectory = new StringBuilder();
+                    StringBuilder defaultLogPath = new StringBuilder();
                     if (app_type == CommandInfo.AppType.APPTYPE_SERVICE)
                     {
-                        tempDirectory.Append(Path.Combine(Path.GetTempPath(), "TalnerelPocketCloudServiceLog.txt"));
-                        _debugFilePath = Utility.GetStringFromRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugServiceFile", tempDirectory.ToString());
+                        defaultLogPath.Append(Path.Combine(Path.GetTempPath(), "TalnerelPocketCloudServiceLog.txt"));
+                        _debugFilePath = Utility.GetStringFromRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugServiceFile", defaultLogPath.ToString());
                         Utility.WriteStringValueToRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugServiceFile", _debugFilePath);
                     }
                     if (app_type == CommandInfo.AppType.APPTYPE_APPLICATION)
                     {
-                        tempDirectory.Append(Path.Combine(Path.GetTempPath(), "TalnerelPocketCloudAppLog.txt"));
-                        _debugFilePath = Utility.GetStringFromRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugAppFile", tempDirectory.ToString());
+                        defaultLogPath.Append(Path.Combine(Path.GetTempPath(), "TalnerelPocketCloudAppLog.txt"));
+                        _debugFilePath = Utility.GetStringFromRegistry(Microsoft.Win32.Registry.LocalMachine, "Software\\Talnerel\\PocketCloud Windows Companion", "DebugAppFile", defaultLogPath.ToString());
                     }
                 }
             }

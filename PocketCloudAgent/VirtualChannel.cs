@@ -30,7 +30,7 @@ namespace PocketCloudAgent
         public const int SessionUnlockParam = 0x8;
 
         //This is Session id of  service.
-        private int g_Sessionid;
+        private int sessionId;
 
         [DllImport("ServerNetworkInterface.dll")] private static extern int SendVCCommand(int session_id, ref CommandInfo.CommandT commandHeader, byte[] pData, int nTimeOut);
         [DllImport("ServerNetworkInterface.dll")] private static extern int InitializeNetworkServer(string vc_name, int nChannelUsage, int port, out int session_id);
@@ -51,11 +51,11 @@ namespace PocketCloudAgent
         }
 
         /// <summary>
-        /// Must run before the other Channel calls, because it sets g_Sessionid.
+        /// Must run before the other Channel calls, because it sets sessionId.
         /// </summary>
         int Channel.InitializeServer(string vc_name, int usage, int port)
         {  
-            return InitializeNetworkServer(vc_name, usage, port, out g_Sessionid);
+            return InitializeNetworkServer(vc_name, usage, port, out sessionId);
         }
 
         int Channel.DestroyServer()
@@ -63,7 +63,7 @@ namespace PocketCloudAgent
             int nRet = 0;
             try
             {
-                nRet = DestroyNetworkServer(g_Sessionid);
+                nRet = DestroyNetworkServer(sessionId);
 
             }
             catch (Exception)
@@ -79,7 +79,7 @@ namespace PocketCloudAgent
             // The lock is static, so sends from every VirtualChannel instance are serialised.
             lock (lock_obj)
             {
-                 nRet = SendVCCommand(g_Sessionid, ref command, data, timeout);
+                 nRet = SendVCCommand(sessionId, ref command, data, timeout);
             }
             return nRet;
         }
@@ -92,7 +92,7 @@ namespace PocketCloudAgent
         {
             VirtualChannelHandler h = (VirtualChannelHandler)handler;
 
-            return SetWindowHandle(g_Sessionid, h.handle);
+            return SetWindowHandle(sessionId, h.handle);
         }
 
         public static int GetSessionInfo()

@@ -141,22 +141,22 @@ namespace PocketCloudAgent
             try
             {
                 ManagementObjectCollection collection = WMIHelper.GetWin32ManagementObjects("Win32_GroupUser");
-                foreach (ManagementObject userAccount in collection)
+                foreach (ManagementObject groupUser in collection)
                 {
-                    ManagementPath path = new ManagementPath(userAccount["PartComponent"].ToString());
+                    ManagementPath path = new ManagementPath(groupUser["PartComponent"].ToString());
                     if (path.ClassName == "Win32_UserAccount")
                     {
                         //read the logged user name
-                        string[] sDomain = path.RelativePath.Split(",".ToCharArray());
-                        string sUser = sDomain[1].Substring(sDomain[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
+                        string[] userKeys = path.RelativePath.Split(",".ToCharArray());
+                        string sUser = userKeys[1].Substring(userKeys[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
 
                         // The whole account name, without the caller's DOMAIN\ part.
                         if (sUser.Equals(username.Substring(username.LastIndexOf('\\') + 1), StringComparison.OrdinalIgnoreCase))
                         {
-                            ManagementPath gpath = new ManagementPath(userAccount["GroupComponent"].ToString());
-                            string[] idGroupname = gpath.RelativePath.Split(",".ToCharArray());
-                            string idstr = idGroupname[1].Substring(idGroupname[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
-                            if (idstr.Contains("Administrator") || idstr.Contains("Remote Desktop Users"))
+                            ManagementPath gpath = new ManagementPath(groupUser["GroupComponent"].ToString());
+                            string[] groupKeys = gpath.RelativePath.Split(",".ToCharArray());
+                            string groupName = groupKeys[1].Substring(groupKeys[1].IndexOf("=") + 1).Replace("\"", " ").Trim();
+                            if (groupName.Contains("Administrator") || groupName.Contains("Remote Desktop Users"))
                             {
                                 return true;
                             }
