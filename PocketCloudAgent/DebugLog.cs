@@ -76,8 +76,7 @@ namespace PocketCloudAgent
                 }
                 try
                 {
-                    DateTime timestamp = System.DateTime.Now;
-                    String local_timestamp = timestamp.ToLocalTime().ToString();
+                    String local_timestamp = System.DateTime.Now.ToLocalTime().ToString();
                     using (TextWriter tw = new StreamWriter(_debugFilePath, append))
                     {
                         tw.WriteLine(local_timestamp + " : " + message);

@@ -93,8 +93,7 @@ namespace PocketCloudAgent
             try
             {               
                 TcpClient tcpClient = tcpControlListener.AcceptTcpClient();
-                NetworkStream networkStream = tcpClient.GetStream();              
-                return networkStream;
+                return tcpClient.GetStream();
             }
             catch (Exception)
             {

@@ -110,8 +110,7 @@ namespace PocketCloudAgent
             socketMap[socket_id] = webServerClient;
             Thread clientThread = new Thread(this.WebServerReceiveThread);
             clientThread.IsBackground = true;
-            Object param = socket_id;
-            clientThread.Start(param);
+            clientThread.Start(socket_id);
         }
 
         public void DestroyWebServerSocket(int socket_id)

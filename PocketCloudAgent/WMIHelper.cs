@@ -9,8 +9,7 @@ namespace PocketCloudAgent
         public static int GetWindowsNTKernel()
         {
             OperatingSystem osVersion = System.Environment.OSVersion;
-            PlatformID platform = osVersion.Platform;
-            if (platform == PlatformID.Win32NT)
+            if (osVersion.Platform == PlatformID.Win32NT)
             {
                 return osVersion.Version.Major;
             }
@@ -31,8 +30,7 @@ namespace PocketCloudAgent
                 ObjectGetOptions optionsObject = new ObjectGetOptions();
                 ManagementClass master = new ManagementClass(scope, mypath, optionsObject);
                 master.Get();
-                ManagementObjectCollection tscollection = master.GetInstances();
-                return tscollection;
+                return master.GetInstances();
             }
             catch (Exception ex)
             {
@@ -61,8 +59,7 @@ namespace PocketCloudAgent
                 ObjectGetOptions optionsObject = new ObjectGetOptions();
                 ManagementClass master = new ManagementClass(scope, mypath, optionsObject);
                 master.Get();
-                ManagementObjectCollection tscollection = master.GetInstances();
-                return tscollection;
+                return master.GetInstances();
             }
             catch (Exception ex)
             {
@@ -97,9 +94,7 @@ namespace PocketCloudAgent
 
                 foreach (ManagementObject settings in tscollection)
                 {
-                    PropertyDataCollection props = settings.Properties;
-
-                    foreach (PropertyData prop in props)
+                    foreach (PropertyData prop in settings.Properties)
                     {
                         if (prop.Name.Equals(paramname))
                         {

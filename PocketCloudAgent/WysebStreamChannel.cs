@@ -55,8 +55,7 @@ namespace PocketCloudAgent
                     if (data == null) data = new byte[0]; // an empty reply is a header alone
                     Object cmd = command;
                     byte[] cmdbytes = Utility.StructureToByteArray(ref cmd);
-                    int datasize = cmdbytes.Length + data.Length;
-                    byte[] datatosend = new byte[datasize];
+                    byte[] datatosend = new byte[cmdbytes.Length + data.Length];
                     System.Buffer.BlockCopy(cmdbytes, 0, datatosend, 0, cmdbytes.Length);
                     System.Buffer.BlockCopy(data, 0, datatosend, cmdbytes.Length, data.Length);
 
@@ -72,8 +71,7 @@ namespace PocketCloudAgent
         }
         int Channel.ChangeMessageHandler(MessageHandler handler)
         {
-            WysebMessageHandler wyhandler = (WysebMessageHandler)handler;
-            wysebHandler = wyhandler.handler;
+            wysebHandler = ((WysebMessageHandler)handler).handler;
             return 0;
         }
         public void VirtualChannelReceiveThread(Object parameter)
