@@ -1,7 +1,7 @@
 /*
  * STAND-IN for ServerNetworkInterface.dll, the product's native helper library on Windows, which
  * wraps the shell's thumbnails and icons (IconHelper.cs), the OS edition (Utility.IsOSHomeEdition)
- * and Remote Desktop virtual channels (VirtualChannel.2.cs).
+ * and Remote Desktop virtual channels (VirtualChannel.cs).
  *   GetThumbnail  a real thumbnail of an image file, decoded and scaled with libgdiplus; 0 (NULL)
  *                 for every file it cannot decode as an image (text, folders, missing files).
  *   GetIcon       the plain icon (gdiobj.h) of a folder or of any other file, at the size asked.
