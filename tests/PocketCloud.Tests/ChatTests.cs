@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PocketCloud.Tests
 {
-    /// <summary>Jobs S7 (commands in chat messages) and S9 (the user-session program's channel).</summary>
+    /// <summary>Commands in chat messages, and the user-session program's channel.</summary>
     [Collection("Service")]
     public class ChatTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PocketCloud.Tests
 {
-    /// <summary>Job S5 (a–c, e–l, o, q): the phone's file channel WYSEB, CommandT frames through the peer.</summary>
+    /// <summary>The phone's file channel WYSEB, CommandT frames through the peer.</summary>
     [Collection("Service")]
     public class FileChannelTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PocketCloud.Tests
 {
-    /// <summary>Jobs S1–S4 and S8: the service, its control port, sign-in and companion registration.</summary>
+    /// <summary>The service, its control port, sign-in and companion registration.</summary>
     [Collection("Service")]
     public class ServiceTests
     {

@@ -11,8 +11,8 @@ using Xunit;
 namespace PocketCloud.Tests
 {
     /// <summary>
-    /// Jobs S5 p (video boost on the WYSEB channel), S6 (the VIDBST channel proxies the phone's HTTP to
-    /// the web server) and S10 (the web server; a segment request seeks), with a 10-second video made by ffmpeg.
+    /// Video boost on the WYSEB channel, the VIDBST channel (it proxies the phone's HTTP to the web
+    /// server) and the web server (a segment request seeks), with a 10-second video made by ffmpeg.
     /// </summary>
     [Collection("Service")]
     public class VideoTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace PocketCloud.Tests
 {
     /// <summary>
-    /// Jobs S5 d (icons), m (windows), n (power) and the capabilities, on the stand-ins of the Windows
+    /// Icons, windows, power commands and the capabilities, on the stand-ins of the Windows
     /// DLLs (libWin32.so, libServerNetworkInterface.so); the XP icon path of IconHelper in process.
     /// </summary>
     [Collection("Service")]

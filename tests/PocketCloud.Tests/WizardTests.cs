@@ -15,7 +15,7 @@ using Xunit;
 namespace PocketCloud.Tests
 {
     /// <summary>
-    /// Jobs W1–W8: the setup wizard's forms run in this process (under xvfb-run) against the real
+    /// The setup wizard's forms run in this process (under xvfb-run) against the real
     /// service. The wizard reads PocketCloudConfig.txt beside PocketCloudAgent.exe, i.e. in this
     /// test's output folder.
     /// </summary>
